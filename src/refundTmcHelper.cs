@@ -88,7 +88,7 @@ namespace SiteCore
                 {
                     try
                     {
-                        SiteCore.Handler.apiDesign.API_GetPrintData_Refund(CeErpTradeCell.GetByTid(content.refOid));
+                        SiteCore.Handler.designHelper.API_GetPrintData_Refund(CeErpTradeCell.GetByTid(content.refOid));
                     }
                     catch (Exception yyy)
                     {

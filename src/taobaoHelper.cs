@@ -4,12 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
-using GalneBex.Taobao.Api;
 using System.Web;
-using Taobao.Top.Api;
 using System.Data;
 using System.IO;
-using Taobao.Top.Api.Response;
 using SQLData;
 using SiteCore.Redis.erpRedis;
 
@@ -19,10 +16,10 @@ namespace SiteCore
     {
         private static string appid = "YOUR_APP_KEY";
         private static string session_key = "";
-        static string api_url = "http://proxy.example/taobaoapi";
-        static string yun_api_url = "http://proxy.example/taobaoapi";
+        static string api_url = webConfig.TaobaoApiUrl + "/taobaoapi";
+        static string yun_api_url = webConfig.TaobaoApiUrl + "/taobaoapi";
         static string auth_url = "https://oauth.taobao.com/authorize?response_type=code&client_id=" + appid + "&redirect_uri=http://open.example/TaobaoTitle_Callback.aspx&view=web&state={1}";
-        static string tmc_url = "http://open.example/api.aspx?action=openTmc&appkey={0}&SessionKey={1}&nick={2}&groupName=mirotec&topics={3}&sign={4}";
+        static string tmc_url = webConfig.TaobaoOpenUrl + "/api.aspx?action=openTmc&appkey={0}&SessionKey={1}&nick={2}&groupName=mirotec&topics={3}&sign={4}";
         static string tmc_topics = "taobao_trade_TradeCreate,taobao_trade_TradeLogisticsAddressChanged,taobao_trade_TradeMemoModified,taobao_trade_TradeRated,taobao_trade_TradeBuyerPay,taobao_trade_TradeSuccess,taobao_trade_TradePartlyConfirmPay,taobao_trade_TradePartlyRefund,taobao_trade_TradeDelayConfirmPay,taobao_trade_TradeSellerShip,taobao_trade_TradeClose,taobao_trade_TradeCloseAndModifyDetailOrder,taobao_trade_TradeModifyFee";
 
         private static Dictionary<string, string> _shopKeyDics = null;
@@ -735,7 +732,7 @@ namespace SiteCore
 
             HttpItem item = new HttpItem()
             {
-                URL = "https://nnfp.jss.com.cn/shop/buyer/allow/cxfKp/cxfServerKpOrderSync.action",//URL     必需项  
+                URL = webConfig.NuonuoUrl + "/shop/buyer/allow/cxfKp/cxfServerKpOrderSync.action",//URL     必需项  
                 Method = "POST",//URL     可选项 默认为Get  
                 ContentType = "application/x-www-form-urlencoded",//返回类型    可选项 有默认值  
                 Postdata = string.Join("&", lst.ToArray())//Post数据   可选项GET时不需要写  
@@ -769,7 +766,7 @@ namespace SiteCore
 
             HttpItem item = new HttpItem()
             {
-                URL = "https://nnfp.jss.com.cn/shop/buyer/allow/ecOd/queryElectricKp.action",//URL     必需项  
+                URL = webConfig.NuonuoUrl + "/shop/buyer/allow/ecOd/queryElectricKp.action",//URL     必需项  
                 Method = "POST",//URL     可选项 默认为Get  
                 ContentType = "application/x-www-form-urlencoded",//返回类型    可选项 有默认值  
                 Postdata = string.Join("&", lst.ToArray())//Post数据   可选项GET时不需要写  
@@ -801,7 +798,7 @@ namespace SiteCore
 
             HttpItem item = new HttpItem()
             {
-                URL = "https://nnfp.jss.com.cn/shop/buyer/allow/cxfKp/invalidInvoice.action",//URL     必需项  
+                URL = webConfig.NuonuoUrl + "/shop/buyer/allow/cxfKp/invalidInvoice.action",//URL     必需项  
                 Method = "POST",//URL     可选项 默认为Get  
                 ContentType = "application/x-www-form-urlencoded",//返回类型    可选项 有默认值  
                 Postdata = string.Join("&", lst.ToArray())//Post数据   可选项GET时不需要写  
@@ -973,7 +970,7 @@ namespace SiteCore
 
             HttpItem item = new HttpItem()
             {
-                URL = "https://nnfp.jss.com.cn/shop/buyer/allow/cxfKp/cxfServerKpOrderSync.action",//URL     必需项  
+                URL = webConfig.NuonuoUrl + "/shop/buyer/allow/cxfKp/cxfServerKpOrderSync.action",//URL     必需项  
                 Method = "POST",//URL     可选项 默认为Get  
                 ContentType = "application/x-www-form-urlencoded",//返回类型    可选项 有默认值  
                 Postdata = string.Join("&", lst.ToArray())//Post数据   可选项GET时不需要写  

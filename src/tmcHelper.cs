@@ -1656,11 +1656,11 @@ namespace SiteCore
             tradeCell.SplitTag = soTag;
             if (tradeCell.ShopId == 0)
             {
-                CeErpShop shop = CeErpShop.GetShopIdByName(father.seller_nick);
+                CeErpShop shopObj = CeErpShop.GetShopIdByName(father.seller_nick);
                 int ShopId = 0;
-                if (shop != null)
+                if (shopObj != null)
                 {
-                    ShopId = shop.ID;
+                    ShopId = shopObj.ID;
                 }
                 tradeCell.ShopId = ShopId;
             }
@@ -1890,11 +1890,11 @@ namespace SiteCore
             tradeCell.SplitTag = soTag;
             if (tradeCell.ShopId == 0)
             {
-                CeErpShop shop = CeErpShop.GetShopIdByName(father.seller_nick);
+                CeErpShop shopObj = CeErpShop.GetShopIdByName(father.seller_nick);
                 int ShopId = 0;
-                if (shop != null)
+                if (shopObj != null)
                 {
-                    ShopId = shop.ID;
+                    ShopId = shopObj.ID;
                 }
                 tradeCell.ShopId = ShopId;
             }
@@ -2060,11 +2060,11 @@ namespace SiteCore
             tradeCell.SplitTag = soTag;
             if (tradeCell.ShopId == 0)
             {
-                CeErpShop shop = CeErpShop.GetShopIdByName(father.seller_nick);
+                CeErpShop shopObj = CeErpShop.GetShopIdByName(father.seller_nick);
                 int ShopId = 0;
-                if (shop != null)
+                if (shopObj != null)
                 {
-                    ShopId = shop.ID;
+                    ShopId = shopObj.ID;
                 }
                 tradeCell.ShopId = ShopId;
             }

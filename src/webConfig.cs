@@ -213,6 +213,17 @@ namespace SiteCore
         //机构号
         public static readonly string ZfOrgId = ConfigurationManager.AppSettings["ZfOrgId"];
 
+        //外部接口地址
+        public static readonly string TaobaoApiUrl = ConfigurationManager.AppSettings["TaobaoApiUrl"];
+        public static readonly string TaobaoOpenUrl = ConfigurationManager.AppSettings["TaobaoOpenUrl"];
+        public static readonly string DesignApiUrl = ConfigurationManager.AppSettings["DesignApiUrl"];
+        public static readonly string NuonuoUrl = ConfigurationManager.AppSettings["NuonuoUrl"];
+        public static readonly string NuonuoDesKey = ConfigurationManager.AppSettings["NuonuoDesKey"];
+        public static readonly string KiyUrl = ConfigurationManager.AppSettings["KiyUrl"];
+        public static readonly string WxApiUrl = ConfigurationManager.AppSettings["WxApiUrl"];
+        public static readonly string CainiaoLinkUrl = ConfigurationManager.AppSettings["CainiaoLinkUrl"];
+        public static readonly string DataApiUrl = ConfigurationManager.AppSettings["DataApiUrl"];
+
 
 
 

@@ -15,7 +15,7 @@ namespace SiteCore.Handler
 {
     public class designHelper : BaseHandler, IHttpHandler
     {
-        private static string pUrl = "http://203.0.113.10:8181/api/originalOrder/";
+        private static string pUrl = webConfig.DesignApiUrl + "/api/originalOrder/";
         
 
 
@@ -387,7 +387,7 @@ namespace SiteCore.Handler
             }
         }
 
-        public static void API_refundOrder(string orderNumber, string actionName, string remark)
+        public static void API_refundOrder(string orderNumber, string actionName, string remark = "")
         {
             string url = pUrl + "refundOrder";
             WebClient mywebclient = new WebClient();

@@ -91,7 +91,7 @@ namespace SiteCore.Handler
 
                         if (curOrder.OrderState == 3)
                         {
-                            work_core_vo.ApiVo apiVoRebutDesign = new work_core_vo.ApiVo();
+                            taoObj.work_core_vo.ApiVo apiVoRebutDesign = new taoObj.work_core_vo.ApiVo();
                             apiVoRebutDesign.orderNumber = curOrder.ctid;
                             apiVoRebutDesign.actionName = "rebutDesign";
                             apiVoRebutDesign.orderRemarks = curOrder.ReturnReason ;
@@ -102,7 +102,7 @@ namespace SiteCore.Handler
                         CeErpSukuraData.createInfo(curOrder.ctid, 5);
 
                         //DTF打包单更新
-                        apiDesign.API_GetPrintData_ModifyOrder(curOrder.ctid, curOrder.seller_memo, false, true, curOrder.ReturnReason);
+                        designHelper.API_GetPrintData_ModifyOrder(curOrder.ctid, curOrder.seller_memo, false, true, curOrder.ReturnReason);
 
                         LogHelper.addLog(curOrder.ctid, CurrentUser.UserID, "退单：" + curOrder.ReturnReason, curOrder.OrderState);
 
@@ -201,7 +201,7 @@ namespace SiteCore.Handler
                         cytargs.Add("Pwd", "YOUR_PASSWORD");
                         cytargs.Add("LTOrderId", ctid);
                         JObject json = cytargs;
-                        string resp = HttpPost(" http://www.kiy.cn/m-mobile/autobaojia/LTCancelOrder", json.ToString());
+                        string resp = HttpPost(webConfig.KiyUrl + "/m-mobile/autobaojia/LTCancelOrder", json.ToString());
                         // 用JObjec方式转成Json
                         JObject cytret = (JObject)JObject.Parse(resp);
                         string openState = (string)cytret["msg"];
@@ -254,7 +254,7 @@ namespace SiteCore.Handler
 
                             if (curOrder.OrderState == 4)
                             {
-                                work_core_vo.ApiVo apiVoRebutDesign = new work_core_vo.ApiVo();
+                                taoObj.work_core_vo.ApiVo apiVoRebutDesign = new taoObj.work_core_vo.ApiVo();
                                 apiVoRebutDesign.orderNumber = curOrder.ctid;
                                 apiVoRebutDesign.actionName = "rebutDesign";
                                 apiVoRebutDesign.orderRemarks = curOrder.ReturnReason;
@@ -265,7 +265,7 @@ namespace SiteCore.Handler
                             CeErpSukuraData.createInfo(curOrder.ctid, 5);
 
                             //DTF打包单更新
-                            apiDesign.API_GetPrintData_ModifyOrder(curOrder.ctid, curOrder.seller_memo, false, true, curOrder.ReturnReason);
+                            designHelper.API_GetPrintData_ModifyOrder(curOrder.ctid, curOrder.seller_memo, false, true, curOrder.ReturnReason);
 
                             LogHelper.addLog(curOrder.ctid, CurrentUser.UserID, "退单：" + curOrder.ReturnReason, curOrder.OrderState);
 

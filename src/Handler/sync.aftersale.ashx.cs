@@ -8,11 +8,6 @@ namespace SiteCore.Handler
 {
     public partial class sync : BaseHandler, System.Web.IHttpHandler
     {
-        private static string EscapeSql(string value)
-        {
-            return value == null ? value : value.Replace("'", "''");
-        }
-
         public void get_erp_disagreeftersalelist()
         {
             var data = this.GetPostStruct();

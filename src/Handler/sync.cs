@@ -12,7 +12,7 @@ using Castle.ActiveRecord.Queries;
 
 namespace SiteCore.Handler
 {
-    public class sync : BaseHandler, System.Web.IHttpHandler
+    public partial class sync : BaseHandler, System.Web.IHttpHandler
     {
 
         public void file_downback()
