@@ -7,7 +7,7 @@ shopt -s nullglob
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN=$ROOT/.run
 PGBIN=/usr/lib/postgresql/15/bin
-PG_PORT=55432 REDIS_PORT=56379 OUTSIDE_PORT=8090 FCGI_PORT=59000 SITE_PORT=8080
+PG_PORT=${PG_PORT:-55432} REDIS_PORT=${REDIS_PORT:-56379} OUTSIDE_PORT=${OUTSIDE_PORT:-8090} FCGI_PORT=${FCGI_PORT:-59000} SITE_PORT=${SITE_PORT:-8080}
 SITE_URL=http://127.0.0.1:$SITE_PORT/
 
 install_deps() {
@@ -95,7 +95,7 @@ case "${1:-}" in
     install_deps; build; stop
     trap stop EXIT
     start 1
-    SITE_URL=$SITE_URL OUTSIDE_URL=http://127.0.0.1:$OUTSIDE_PORT/ dotnet test "$ROOT/tests/Tests.csproj" -nologo
+    LANG=zh_CN.UTF-8 DOTNET_CLI_UI_LANGUAGE=en SITE_URL=$SITE_URL OUTSIDE_URL=http://127.0.0.1:$OUTSIDE_PORT/ PG_PORT=$PG_PORT REDIS_PORT=$REDIS_PORT dotnet test "$ROOT/tests/Tests.csproj" -nologo
     ;;
   start) install_deps; build; stop; start 0; echo "site: $SITE_URL" ;;
   stop) stop ;;

@@ -15,22 +15,25 @@ namespace Tests
     public static class Site
     {
         public static readonly string Url = Environment.GetEnvironmentVariable("SITE_URL") ?? "http://127.0.0.1:8080/";
-        public const string Db = "Host=127.0.0.1;Port=55432;Database=erp_main;Username=postgres";
-        public const string ErpDb = "Host=127.0.0.1;Port=55432;Database=erp_gps;Username=postgres";
-        private static readonly Lazy<ConnectionMultiplexer> redis = new Lazy<ConnectionMultiplexer>(() => ConnectionMultiplexer.Connect("127.0.0.1:56379"));
+        public static readonly string OutsideUrl = Environment.GetEnvironmentVariable("OUTSIDE_URL") ?? "http://127.0.0.1:8090/";
+        private static readonly string pgPort = Environment.GetEnvironmentVariable("PG_PORT") ?? "55432";
+        public static readonly string Db = "Host=127.0.0.1;Port=" + pgPort + ";Database=erp_main;Username=postgres";
+        public static readonly string ErpDb = "Host=127.0.0.1;Port=" + pgPort + ";Database=erp_gps;Username=postgres";
+        private static readonly Lazy<ConnectionMultiplexer> redis = new Lazy<ConnectionMultiplexer>(() =>
+            ConnectionMultiplexer.Connect("127.0.0.1:" + (Environment.GetEnvironmentVariable("REDIS_PORT") ?? "56379")));
 
-        public static object Scalar(string sql, string conn = Db)
+        public static object Scalar(string sql, string conn = null)
         {
-            using (var c = new NpgsqlConnection(conn))
+            using (var c = new NpgsqlConnection(conn ?? Db))
             {
                 c.Open();
                 using (var cmd = new NpgsqlCommand(sql, c)) return cmd.ExecuteScalar();
             }
         }
 
-        public static int Exec(string sql, string conn = Db)
+        public static int Exec(string sql, string conn = null)
         {
-            using (var c = new NpgsqlConnection(conn))
+            using (var c = new NpgsqlConnection(conn ?? Db))
             {
                 c.Open();
                 using (var cmd = new NpgsqlCommand(sql, c)) return cmd.ExecuteNonQuery();

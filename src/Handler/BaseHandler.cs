@@ -96,7 +96,15 @@ namespace SiteCore.Handler
         }
 
         /// <summary>
-        /// 表格分页参数: page, rows, sort, order
+        /// 导出的行数 (100000 为全部), 0 为不导出
+        /// </summary>
+        public int ex_psize
+        {
+            get { return GetPostInt("ex_psize"); }
+        }
+
+        /// <summary>
+        /// 表格分页参数: page, rows, sort, order; ex_psize 导出
         /// </summary>
         public DataStruct GetPostStruct()
         {
@@ -105,6 +113,11 @@ namespace SiteCore.Handler
             ds.PageSize = GetPostInt("rows") > 0 ? GetPostInt("rows") : 20;
             string sort = GetPostString("sort");
             ds.Order = sort.Length > 0 ? sort + " " + (GetPostString("order") == "desc" ? "desc" : "asc") : "";
+            if (ex_psize > 0)
+            {
+                ds.isExport = true;
+                ds.PageSize = ex_psize;
+            }
             return ds;
         }
 

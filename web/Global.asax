@@ -1,0 +1,1 @@
+<%@ Application Inherits="SiteCore.Global" Language="C#" %>
