@@ -681,7 +681,7 @@ namespace SiteCore
             if (count > 0)
             {
                 var unitPrice = price / count;
-                var jiaoyan1 = Convert.ToInt32(unitPrice * 1000000);
+                var jiaoyan1 = Convert.ToInt64(unitPrice * 1000000);
                 decimal finalUnitPrice = (jiaoyan1 * 1.0M) / 1000000;
                 //#含税标志+价格
                 bizdata = "{\"identity\":\"" + r["BillKey"].ToString() + "\",\"order\":{\"buyername\":\""
@@ -917,7 +917,7 @@ namespace SiteCore
             if (count > 0)
             {
                 var unitPrice = price / count;
-                var jiaoyan1 = Convert.ToInt32(unitPrice * 1000000);
+                var jiaoyan1 = Convert.ToInt64(unitPrice * 1000000);
                 decimal finalUnitPrice = (jiaoyan1 * 1.0M) / 1000000;
                 //#含税标志+价格
                 bizdata = "{\"identity\":\"" + r["BillKey"].ToString() + "\",\"order\":{\"buyername\":\""

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using StackExchange.Redis;
@@ -21,6 +23,15 @@ namespace Tests
         public static readonly string ErpDb = "Host=127.0.0.1;Port=" + pgPort + ";Database=erp_gps;Username=postgres";
         private static readonly Lazy<ConnectionMultiplexer> redis = new Lazy<ConnectionMultiplexer>(() =>
             ConnectionMultiplexer.Connect("127.0.0.1:" + (Environment.GetEnvironmentVariable("REDIS_PORT") ?? "56379")));
+
+        static Site()
+        {
+            // Under Mono the first use of System.Web (HttpUtility, …) swaps in its web configuration system, which outside a web host
+            // finds no Web.config: the site's code called in this process keeps reading this process's own (web/Web.config, see Tests.csproj).
+            object own = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+            System.Web.HttpUtility.UrlEncode("站");
+            if (own != null) typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { own });
+        }
 
         public static object Scalar(string sql, string conn = null)
         {

@@ -259,6 +259,19 @@ namespace OutsideStandIn
                         if (mods.Count == 0) return TopErr(40, "Missing required arguments:trade_order_info_dtos");
                         return TopOk("cainiao_waybill_ii_get_response", new JObject { ["modules"] = new JObject { ["waybill_cloud_print_response"] = mods } });
                     }
+                case "cainiao.waybill.ii.query.by.waybillcode":
+                    {
+                        JArray mods = new JArray();
+                        foreach (JToken q in List(T(p, "param_list")))
+                        {
+                            JToken w = O("waybills")[V(q, "waybill_code") ?? ""];
+                            if (w == null || !string.IsNullOrEmpty(V(q, "cp_code")) && V(q, "cp_code") != V(w, "cp_code"))
+                                return TopErr(15, "Remote service error", "isv.waybill-not-exist", "面单号不存在:" + V(q, "waybill_code"));
+                            mods.Add(new JObject { ["object_id"] = V(q, "object_id"), ["waybill_code"] = V(w, "waybill_code"), ["print_data"] = PrintData(V(w, "waybill_code"), w) });
+                        }
+                        if (mods.Count == 0) return TopErr(40, "Missing required arguments:param_list");
+                        return TopOk("cainiao_waybill_ii_query_by_waybillcode_response", new JObject { ["modules"] = new JObject { ["waybill_cloud_print_response"] = mods } });
+                    }
                 case "cainiao.waybill.ii.cancel":
                     {
                         JObject w = (JObject)O("waybills")[V(p, "waybill_code") ?? ""];
@@ -314,7 +327,7 @@ namespace OutsideStandIn
             if (err != null) return null;
             string code = cp + (7300000000001L + O("waybills").Count);
             O("waybills")[code] = new JObject { ["waybill_code"] = code, ["cp_code"] = cp, ["via"] = via, ["object_id"] = V(dto, "object_id"),
-                ["trade_order_list"] = T(T(dto, "order_info"), "trade_order_list"), ["recipient"] = T(dto, "recipient"), ["status"] = "issued", ["time"] = Now() };
+                ["trade_order_list"] = T(T(dto, "order_info"), "trade_order_list"), ["recipient"] = T(dto, "recipient"), ["template_url"] = V(dto, "template_url"), ["status"] = "issued", ["time"] = Now() };
             return code;
         }
 

@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using BizCom;
+using Newtonsoft.Json.Linq;
+using SiteCore;
+using SiteCore.Handler;
+using SiteCore.Redis.erpRedis;
+using SiteCore.taoObj.work_core_vo;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Taobao, e-invoice and design-system calls made from the test process with the site's settings (Web.config),
+    /// checked at the outside stand-in (/_state, /_calls) and in the database.</summary>
+    public class OutsideCallTests
+    {
+        private static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Site.OutsideUrl) };
+        private static long seq = DateTime.Now.Ticks % 100000000000L;
+
+        private static string U() { return Guid.NewGuid().ToString("N").Substring(0, 10); }
+        private static JToken Out(string path, object body = null)
+        {
+            return JToken.Parse(body == null ? http.GetStringAsync(path).Result
+                : http.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8)).Result.Content.ReadAsStringAsync().Result);
+        }
+        private static JToken State(string kind) { return Out("_state")[kind]; }
+        private static int Count(string sql) { return Convert.ToInt32(Site.Scalar(sql)); }
+
+        /// <summary>taobaoHelper's cache of shop keys emptied, and Redis erp_shpkey: the next use reads the shops table.</summary>
+        private static void ReloadShopKeys()
+        {
+            RedisHelper.StringSet<object>("erp_shpkey", null);
+            typeof(taobaoHelper).GetField("_shopKeyDics", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
+        /// <summary>An authorised shop (CE_ErpShop with its session key as AppSecret, and at Taobao); returns the session key.</summary>
+        private static string Shop(string nick)
+        {
+            Site.Exec(string.Format("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id,taobao_user_nick) select '{0}','s{1}','1','{0}' " +
+                "where not exists (select 1 from CE_ErpShop where ShopName='{0}')", nick, U()));
+            string session = (string)Site.Scalar("select AppSecret from CE_ErpShop where ShopName='" + nick + "'");
+            Out("_seed/shops", new { nick, session });
+            ReloadShopKeys();
+            return session;
+        }
+
+        /// <summary>A trade at Taobao, waiting to be shipped.</summary>
+        private static string Trade(string nick)
+        {
+            string tid = (++seq).ToString();
+            Out("_seed/trades", new { tid, seller_nick = nick, buyer_nick = "买家" + tid, status = "WAIT_SELLER_SEND_GOODS", payment = "12.00",
+                created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), orders = new { order = new[] { new { oid = tid + "1", status = "WAIT_SELLER_SEND_GOODS" } } } });
+            return tid;
+        }
+
+        /// <summary>A local trade of the shop with one order cell (with the customer's form data unless form is false).</summary>
+        private static CeErpTradeCell Cell(string nick, bool form = true, int isSample = 0)
+        {
+            string tid = (++seq).ToString(), ctid = tid + "-1";
+            int shop = Convert.ToInt32(Site.Scalar("select ID from CE_ErpShop where ShopName='" + nick + "'") ?? Site.Id("insert into CE_ErpShop(ShopName) values('" + nick + "')"));
+            Site.Exec(string.Format("insert into CE_ErpTrade(tid,seller_nick,buyer_nick,receiver_name,receiver_mobile,receiver_state,receiver_city,receiver_address) " +
+                "values('{0}','{1}','买家{0}','王五','13900000000','浙江省','杭州市','西湖区文三路1号')", tid, nick));
+            Site.Exec(string.Format("insert into CE_ErpTradeCell(ctid_,tid,ShopId,ProductId,seller_memo,payment,IsSample) values('{0}','{1}',{2},5,'名片 90x54 两百张',30,{3})", ctid, tid, shop, isSample));
+            if (form) Site.Exec("insert into CE_ErpOrderFormData(tid,content) values('" + ctid + "','微信 wx123')");
+            return CeErpTradeCell.GetByCtid(ctid);
+        }
+
+        [Fact]
+        public void TradeRefundAndTemplateQueriesAnswerFromTaobao()
+        {
+            string nick = "店" + U(), session = Shop(nick), tid = Trade(nick);
+            var full = JObject.Parse(taobaoHelper.TradeFullinfoGet(session, tid));
+            Assert.Equal(nick, (string)full.SelectToken("trade_fullinfo_get_response.trade.seller_nick"));
+            Assert.Equal("isv.trade-not-exist", (string)JObject.Parse(taobaoHelper.TradeFullinfoGet(session, "1" + tid)).SelectToken("error_response.sub_code"));
+            Assert.Equal("invalid-sessionkey", (string)JObject.Parse(taobaoHelper.TradeFullinfoGet("bad" + session, tid)).SelectToken("error_response.sub_code"));
+            var call = Out("_calls").Last(c => (string)c["form"]["methodName"] == "taobao.trade.fullinfo.get");
+            Assert.Equal("bad" + session, (string)call["form"]["SessionKey"]);
+            Assert.Equal(tid, (string)call["decoded"]["tid"]);
+            // apiHelper hands the trade on as {response:{data:{content:[…]}}}
+            var content = JObject.Parse(apiHelper.API_TradeFullinfoGet(tid)).SelectToken("response.data.content[0]");
+            Assert.Equal(tid, (string)content["refOid"]);
+            Assert.Equal("PAID", (string)content["status"]);
+
+            Assert.Equal(new[] { tid }, JObject.Parse(taobaoHelper.TradesSoldGet(session)).SelectTokens("$..trade[*].tid").Select(t => (string)t));
+
+            DateTime day = DateTime.Today.AddDays(-1);
+            Func<string, DateTime, object> refund = (id, at) => new { refund_id = id, tid, oid = tid + "1", seller_nick = nick, buyer_nick = "买家", status = "WAIT_SELLER_AGREE",
+                refund_fee = "12.00", payment = "12.00", desc = "不想要了", has_good_return = false, created = at.ToString("yyyy-MM-dd HH:mm:ss"), modified = at.ToString("yyyy-MM-dd HH:mm:ss") };
+            Out("_seed/refunds", new[] { refund("r" + tid, day.AddHours(10)), refund("q" + tid, day.AddDays(-2)) });
+            var refunds = Newtonsoft.Json.JsonConvert.DeserializeObject<SiteCore.taoObj.Refunds_receive_get_response_Obj>(
+                taobaoHelper.RefundsReceiveGet(session, day, day.AddDays(1).AddSeconds(-1))).refunds_receive_get_response.refunds.refund;
+            Assert.Equal("r" + tid, refunds.Single().refund_id);
+            Assert.Equal("不想要了", refunds.Single().desc);
+
+            Assert.Contains("YTO", JObject.Parse(taobaoHelper.LogisticsCompaniesGet()).SelectTokens("$..logistics_company[*].code").Select(t => (string)t));
+            Assert.Contains("YTO", JObject.Parse(taobaoHelper.cainiao_test(session)).SelectTokens("$..standard_template_result[*].cp_code").Select(t => (string)t));
+            Assert.Contains("SF", JObject.Parse(taobaoHelper.CainiaoCloudprintStdtemplatesGet(nick)).SelectTokens("$..standard_template_result[*].cp_code").Select(t => (string)t));
+        }
+
+        [Fact]
+        public void OpenTmcMarksTheShopOnlyWhenTaobaoAccepts()
+        {
+            string nick = "店" + U(), session = Shop(nick), other = "店" + U();
+            Shop(other);
+            Assert.True(taobaoHelper.openTmc(session, nick));
+            Assert.Equal(1, Count("select istmc from CE_ErpShop where ShopName='" + nick + "'"));
+            var tmc = State("tmc").Last(t => (string)t["nick"] == nick);
+            Assert.Contains("taobao_trade_TradeCreate", tmc["topics"].Select(t => (string)t));
+
+            Assert.False(taobaoHelper.openTmc("wrong", other));
+            Assert.Equal(0, Count("select istmc from CE_ErpShop where ShopName='" + other + "'"));
+        }
+
+        [Fact]
+        public void ShopKeysComeFromRedisOrTheShopsTable()
+        {
+            string nick = "店" + U(), session = Shop(nick), unauthorised = "店" + U();
+            Site.Exec("insert into CE_ErpShop(ShopName,AppSecret) values('" + unauthorised + "','x')");
+            Assert.Equal(session, taobaoHelper.ShopKeyDics[nick]);
+            Assert.False(taobaoHelper.ShopKeyDics.ContainsKey(unauthorised));
+            Assert.Equal(session, RedisHelper.StringGet<Dictionary<string, string>>("erp_shpkey")[nick]);
+
+            RedisHelper.StringSet("erp_shpkey", new Dictionary<string, string> { { nick, "from-redis" } });
+            typeof(taobaoHelper).GetField("_shopKeyDics", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.Equal("from-redis", taobaoHelper.ShopKeyDics[nick]);
+            ReloadShopKeys();
+        }
+
+        [Fact]
+        public void ShippingAndMemosChangeTheTrade()
+        {
+            string nick = "店" + U(), session = Shop(nick), tid = Trade(nick), tid2 = Trade(nick);
+            var sent = JObject.Parse(taobaoHelper.LogisticsOnlineSend(session, tid, "YTO", "YT123"));
+            Assert.True((bool)sent.SelectToken("logistics_online_send_response.shipping.is_success"));
+            Assert.Equal("WAIT_BUYER_CONFIRM_GOODS", (string)State("trades")[tid]["status"]);
+            Assert.Contains(State("shipments"), s => (string)s["tid"] == tid && (string)s["out_sid"] == "YT123" && (string)s["company_code"] == "YTO");
+            // a shipped trade is refused; apiHelper passes the refusal on, and says 发货成功 only on success
+            string again = apiHelper.API_LogisticsOnlineSend(tid, nick, "YTO", "YT123");
+            Assert.Contains("B04", again);
+            Assert.DoesNotContain("发货成功", again);
+            Assert.StartsWith("发货成功", apiHelper.API_LogisticsOnlineSend(tid2, nick, "ZTO", "ZT9"));
+
+            var memo = JObject.Parse(taobaoHelper.TradeMemoUpdate(tid, nick, 3, "加急 & 改成红色"));
+            Assert.Equal(tid, (string)memo.SelectToken("trade_memo_update_response.trade.tid"));
+            Assert.Equal("加急 & 改成红色", (string)State("trades")[tid]["seller_memo"]);
+            taobaoHelper.TradeMemoUpdate(tid, nick, 1, "");
+            Assert.Equal("加急 & 改成红色", (string)State("trades")[tid]["seller_memo"]);
+            Assert.Equal(1, (int)State("trades")[tid]["seller_flag"]);
+            Assert.Contains("isv.trade-not-exist", taobaoHelper.TradeMemoUpdate("1" + tid, nick, 1, "x"));
+        }
+
+        [Fact]
+        public void WaybillsAreIssuedFromTheAccountAndPrinted()
+        {
+            string nick = "店" + U(), cp = "C" + U().ToUpper();
+            Shop(nick);
+            Shop("芳儒旗舰店");
+            Out("_seed/accounts", new { cp_code = cp, quantity = 2, branch_code = "B1" });
+            var cell = Cell(nick);
+            Func<JToken> account = () => JObject.Parse(taobaoHelper.TaobaoWlbWaybillISearch()).SelectTokens("$..waybill_apply_subscription_info[*]")
+                .Single(s => (string)s["cp_code"] == cp).SelectToken("branch_account_cols.waybill_branch_account[0]");
+            Assert.Equal(2, (int)account()["quantity"]);
+
+            var got = JObject.Parse(taobaoHelper.CainiaoWaybillIiGet(cp, "http://tpl/1", cell.ctid)).SelectToken("$..waybill_cloud_print_response[0]");
+            string code = (string)got["waybill_code"];
+            var issued = State("waybills")[code];
+            Assert.Equal(cell.tid, (string)issued["trade_order_list"][0]);
+            Assert.Equal("西湖区文三路1号", (string)issued["recipient"]["address"]["detail"]);
+            Assert.Equal(1, (int)account()["quantity"]);
+            Assert.Equal("", taobaoHelper.CainiaoWaybillIiGet(cp, "http://tpl/1", "no-" + cell.ctid));
+
+            // the print data is found again by the waybill code (cainiao.waybill.ii.query.by.waybillcode)
+            Site.Exec(string.Format("update CE_ErpTradeCell set LastBillWaybillCode='{0}',LastBillCpCode='{1}' where ctid_='{2}'", code, cp, cell.ctid));
+            Assert.Equal((string)got["print_data"], (string)JObject.Parse(apiHelper.API_GetPrintData(code))["printData"]);
+            Assert.NotNull(JObject.Parse(apiHelper.API_GetPrintData("X" + code))["error_response"]);
+
+            // apiHelper answers {response:{data:{content:[…]}}}; an empty account is refused
+            Assert.StartsWith(cp, (string)JObject.Parse(apiHelper.API_GetWaybill(cp, cell.ctid)).SelectToken("response.data.content[0].waybillCode"));
+            Assert.Contains("余额不足", (string)JObject.Parse(taobaoHelper.CainiaoWaybillIiGet(cp, "http://tpl/1", cell.ctid)).SelectToken("error_response.sub_msg"));
+            Assert.Contains("余额不足", (string)JObject.Parse(apiHelper.API_GetWaybill(cp, cell.ctid))["errorMsg"]);
+        }
+
+        private static int Bill(int com, decimal price, int num, string product = "不干胶")
+        {
+            return Site.Id(string.Format("insert into CE_ErpBill(comId,title,tax,email,type,sendType,ProductName,price,num,unit) " +
+                "values({0},'买方公司','91330100X','a@b.cn','普通发票','电子发票','{1}',{2},{3},'张')", com, product, price, num));
+        }
+
+        [Fact]
+        public void InvoicesAreIssuedQueriedReversedAndVoided()
+        {
+            string identity = "K" + U(), no = "B" + U();
+            int com = Site.Id(string.Format("insert into CE_ErpInvoicingInfo(ComName,BillKey,Tax,Address,Phone,Bank,BankAcc,legal,taxrate,LimitPrice) " +
+                "values('印务{0}','{0}','91330000Y','杭州','0571-1','工行','6222','张三',0.13,5000)", identity));
+            int bill = Bill(com, 300, 3);
+            Assert.Equal("0000", (string)JObject.Parse(taobaoHelper.invoicing(bill.ToString(), com, "李四", no, 0, 1))["status"]);
+            var inv = State("invoices")[no];
+            Assert.Equal(identity, (string)inv["identity"]);
+            Assert.Equal(300m, (decimal)inv["amount"]);
+            Assert.Equal("不干胶贴纸", (string)inv["order"]["detail"][0]["goodsname"]);
+            Assert.Equal("p", (string)inv["invoiceLine"]);
+
+            var item = JObject.Parse(taobaoHelper.get_invoicing(bill.ToString(), no))["list"][0];
+            Assert.Equal((string)inv["fphm"], (string)item["c_fphm"]);
+            Assert.Equal("failure", (string)JObject.Parse(taobaoHelper.get_invoicing(bill.ToString(), "N" + no))["result"]);
+            Site.Exec(string.Format("update CE_ErpBill set fpdm='{0}',fphm='{1}',fplsh='{2}' where ID={3}", item["c_fpdm"], item["c_fphm"], item["c_fpqqlsh"], bill));
+
+            Assert.Equal("0000", (string)JObject.Parse(taobaoHelper.invoicing_red(bill, "李四", no + "R", (string)item["c_fpdm"], (string)item["c_fphm"], 0, 1))["status"]);
+            Assert.Equal(-300m, (decimal)State("invoices")[no + "R"]["amount"]);
+            Assert.Equal("作废成功", (string)JObject.Parse(taobaoHelper.cancel_invoicing(bill))["message"]);
+            Assert.Equal("voided", (string)State("invoices")[no]["status"]);
+            Assert.Equal("发票已作废", (string)JObject.Parse(taobaoHelper.cancel_invoicing(bill))["message"]);
+            Assert.Equal("error", taobaoHelper.invoicing("0", com, "李四", "N" + no, 0, 1));
+        }
+
+        [Fact]
+        public void InvoicesAreSplitByTheCompanysLimitAndRefusedAboveTheServicesLimit()
+        {
+            string identity = "K" + U(), no = "B" + U();
+            int com = Site.Id(string.Format("insert into CE_ErpInvoicingInfo(BillKey,taxrate,LimitPrice) values('{0}',0.13,5000)", identity));
+            int bill = Bill(com, 12000, 0);
+            taobaoHelper.invoicing(bill.ToString(), com, "李四", no + "-0", 0, 3);
+            taobaoHelper.invoicing(bill.ToString(), com, "李四", no + "-2", 2, 3);
+            Assert.Equal(5000m, (decimal)State("invoices")[no + "-0"]["amount"]);
+            Assert.Equal("575.22", (string)State("invoices")[no + "-0"]["order"]["detail"][0]["tax"]);
+            Assert.Equal(2000m, (decimal)State("invoices")[no + "-2"]["amount"]);
+
+            int big = Site.Id(string.Format("insert into CE_ErpInvoicingInfo(BillKey,taxrate,LimitPrice) values('{0}',0,500000)", identity));
+            var refused = JObject.Parse(taobaoHelper.invoicing(Bill(big, 150000, 1, "设计费").ToString(), big, "李四", no + "-B", 0, 1));
+            Assert.Equal("9999", (string)refused["status"]);
+            Assert.Contains("超过单张发票限额", (string)refused["message"]);
+            Assert.Null(State("invoices")[no + "-B"]);
+        }
+
+        private static JToken DesignOrder(string ctid) { return State("designOrders")[ctid]; }
+        private static JToken LastSent(string ctid) { return DesignOrder(ctid)["history"].Last["data"]; }
+
+        [Fact]
+        public void DesignOrdersAreCreatedAndMovedInTheDesignSystem()
+        {
+            string nick = "店" + U();
+            var cell = Cell(nick);
+            string ctid = cell.ctid, sukura = "select count(*) from CE_ErpSukuraData where status=2 and ctid_='" + ctid + "'";
+            Assert.Equal("设计共创：成功", designHelper.API_GetPrintData_CreateOrder(cell).msg);
+            Assert.Equal(nick, (string)DesignOrder(ctid)["data"]["shopName"]);
+            Assert.Equal(cell.tid, (string)DesignOrder(ctid)["data"]["tid"]);
+            Assert.Equal(1, Count(sukura));
+            Assert.Equal("设计共创：失败-订单已存在", designHelper.API_GetPrintData_CreateOrder(cell).msg);
+            Assert.Equal(1, Count(sukura));
+
+            Assert.Equal("设计共创：成功", designHelper.API_update_order(cell).msg);
+            Assert.Equal("orderRemarks", (string)DesignOrder(ctid)["state"]);
+            Assert.Equal(cell.seller_memo, (string)DesignOrder(ctid)["remarks"]);
+            Assert.Equal(2, Count(sukura));
+
+            designHelper.API_WorkCore(ctid, "designFinish", "改好了", 2, "", "1");
+            Assert.Equal("designFinish", (string)DesignOrder(ctid)["state"]);
+            Assert.Equal("1", (string)LastSent(ctid)["packageSign"]);
+            Assert.Null(LastSent(ctid)["reasonRemarks"]);
+            designHelper.API_WorkCore(new ApiVo { orderNumber = ctid, actionName = "afterSale", isDesign = 1, payment = 12.5, afterFiles = "a.png" });
+            Assert.Equal("afterSale", (string)DesignOrder(ctid)["state"]);
+            Assert.Equal("12.5", (string)LastSent(ctid)["payment"]);
+            Assert.Null(LastSent(ctid)["designFree"]);
+            designHelper.api_approveDesign(ctid);
+            Assert.Equal("approveDesign", (string)DesignOrder(ctid)["state"]);
+            designHelper.API_refundOrder(ctid, "refund", "退款");
+            Assert.Equal("refundOrder:refund", (string)DesignOrder(ctid)["state"]);
+            Assert.Equal("退款", (string)DesignOrder(ctid)["remarks"]);
+
+            Assert.Equal(200, (int)JObject.Parse(designHelper.API_GetPrintData_ModifyOrder(ctid, "改颜色", true, false))["code"]);
+            Assert.Equal("amendment", (string)DesignOrder(ctid)["state"]);
+            Assert.Equal("改颜色", (string)DesignOrder(ctid)["remarks"]);
+            Assert.Equal(200, (int)JObject.Parse(designHelper.API_GetPrintData_Refund(cell))["code"]);
+            Assert.Equal("refund", (string)DesignOrder(ctid)["state"]);
+        }
+
+        [Fact]
+        public void DesignOrdersNeedFormDataAndAnOrderKnownToTheDesignSystem()
+        {
+            string nick = "店" + U();
+            var noForm = Cell(nick, false);
+            var result = designHelper.API_GetPrintData_CreateOrder(noForm);
+            Assert.Equal(-1, result.code);
+            Assert.Contains("手机号或者微信号", result.msg);
+            Assert.Null(DesignOrder(noForm.ctid));
+            Assert.Equal("补差价订单不需要过设计系统", designHelper.API_GetPrintData_CreateOrder(Cell(nick, true, 2)).msg);
+            // administrators hand orders on without the form data
+            Assert.Equal("设计共创：成功", designHelper.API_GetPrintData_CreateOrder(noForm, "SysAdmin").msg);
+
+            var unknown = Cell(nick);
+            Assert.Equal("设计共创：失败-订单不存在", designHelper.API_update_order(unknown).msg);
+            Assert.Equal(0, Count("select count(*) from CE_ErpSukuraData where ctid_='" + unknown.ctid + "'"));
+            Assert.Equal(500, (int)JObject.Parse(designHelper.API_GetPrintData_ModifyOrder(unknown.ctid, "x", false, true, "客户要求"))["code"]);
+        }
+    }
+}
