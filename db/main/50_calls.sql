@@ -41,12 +41,3 @@ select b.ID, b.comId, b.title, b.tax, b.address, b.phone, b.bank, b.bankac, b.em
   b.price, b.num, b.unit, b.fpdm, b.fphm, b.fplsh, i.BillKey, i.ComName
 from CE_ErpBill b left join CE_ErpInvoicingInfo i on i.ID = b.comId;
 
--- the cell with its trade's shop and receiver (e-waybills); the order-cell lists define the full view when they are loaded first
-do $$ begin
-  if to_regclass('view_erptradecell') is null then
-    create view view_erptradecell as
-    select c.ID, c.ctid_, c.tid, c.ShopId, c.seller_memo, t.seller_nick, t.receiver_name, t.receiver_mobile, t.receiver_state,
-      t.receiver_city, t.receiver_district, t.receiver_address
-    from CE_ErpTradeCell c left join CE_ErpTrade t on t.tid = c.tid;
-  end if;
-end $$;
