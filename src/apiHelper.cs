@@ -53,6 +53,15 @@ namespace SiteCore
             return t == null ? "" : t.seller_nick;
         }
 
+        /// <summary>店铺已授权; 不在缓存的授权列表里时重读一次列表 (店铺可能是之后授权的)</summary>
+        static bool Authorized(string shop)
+        {
+            if (string.IsNullOrEmpty(shop) || taobaoHelper.ShopKeyDics.ContainsKey(shop)) return !string.IsNullOrEmpty(shop);
+            Redis.erpRedis.RedisHelper.KeyDelete("erp_shpkey");
+            taobaoHelper.ShopKeyDics.Clear();
+            return taobaoHelper.ShopKeyDics.ContainsKey(shop);
+        }
+
         /// <summary>订单所在店铺的 SessionKey, 找不到时用第一个已授权店铺 (电子面单账户)</summary>
         static string SessionOfCtid(string ctid)
         {
@@ -147,7 +156,7 @@ namespace SiteCore
                 f = t == null ? 0 : t.seller_flag;
             }
             string shop = ShopOf(tid, posCode);
-            if (!taobaoHelper.ShopKeyDics.ContainsKey(shop)) return ErrorJson("invalid-sessionkey", "店铺未授权:" + shop);
+            if (!Authorized(shop)) return ErrorJson("invalid-sessionkey", "店铺未授权:" + shop);
             return taobaoHelper.TradeMemoUpdate(tid, shop, f, memo ?? "");
         }
         #endregion

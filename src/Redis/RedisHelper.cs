@@ -29,6 +29,11 @@ namespace SiteCore.Redis.erpRedis
             return v == null ? default(T) : JsonConvert.DeserializeObject<T>(v);
         }
 
+        public static bool KeyDelete(string key)
+        {
+            return Db.KeyDelete(key);
+        }
+
         public static bool StringSet<T>(string key, T value, TimeSpan? expiry = null)
         {
             return Db.StringSet(key, JsonConvert.SerializeObject(value), expiry);
