@@ -138,10 +138,10 @@ namespace BizCom
             return FindFirst(Restrictions.Eq("ctid", ctid));
         }
 
-        /// <summary>同 GetByCtid</summary>
+        /// <summary>交易的主单: ctid 等于 tid 的订单, 已拆分 (主单已删) 时取其拆分单; 无则 null</summary>
         public static CeErpTradeCell GetByCtid_M(string ctid)
         {
-            return GetByCtid(ctid);
+            return GetByTid(ctid);
         }
 
         /// <summary>交易的订单 (ctid 等于 tid 的主单优先), 无则 null</summary>

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using StackExchange.Redis;
@@ -21,6 +23,16 @@ namespace Tests
         public static readonly string ErpDb = "Host=127.0.0.1;Port=" + pgPort + ";Database=erp_gps;Username=postgres";
         private static readonly Lazy<ConnectionMultiplexer> redis = new Lazy<ConnectionMultiplexer>(() =>
             ConnectionMultiplexer.Connect("127.0.0.1:" + (Environment.GetEnvironmentVariable("REDIS_PORT") ?? "56379")));
+
+        /// <summary>Code called in this process reads web/Web.config (the test assembly's configuration). Mono's System.Web, first
+        /// used (e.g. by HttpUtility), puts its own configuration system in place, which does not read it: let it do so now and put ours back.</summary>
+        static Site()
+        {
+            FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object own = ConfigurationManager.AppSettings == null ? null : system.GetValue(null);
+            System.Web.HttpUtility.UrlEncode(" ");
+            system.SetValue(null, own);
+        }
 
         public static object Scalar(string sql, string conn = null)
         {
