@@ -50,6 +50,7 @@ start_db() { # fresh=1 drops the databases first
 start() {
   start_db "${1:-0}"
   redis-server --port $REDIS_PORT --bind 127.0.0.1 --daemonize yes --dir "$RUN" --pidfile "$RUN/redis.pid" --save '' --logfile "$RUN/redis.log"
+  until redis-cli -p $REDIS_PORT ping >/dev/null 2>&1; do sleep 0.2; done
   if [ "${1:-0}" = 1 ]; then redis-cli -p $REDIS_PORT flushall >/dev/null; fi
   (cd "$RUN" && nohup mono "$ROOT/stubs/outside/bin/Debug/OutsideStandIn.exe" $OUTSIDE_PORT >"$RUN/outside.log" 2>&1 & echo $! >"$RUN/outside.pid")
   (cd "$ROOT/web" && LANG=zh_CN.UTF-8 nohup fastcgi-mono-server4 /applications=/:"$ROOT/web/" /socket=tcp:127.0.0.1:$FCGI_PORT >"$RUN/fastcgi.log" 2>&1 & echo $! >"$RUN/fastcgi.pid")

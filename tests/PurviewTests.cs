@@ -32,7 +32,7 @@ namespace Tests
         {
             int top = Modular("CE_ErpModular", "订单", 0), child = Modular("CE_ErpModular", "待发货", top);
             Modular("X_Modular", "系统设置", 0);
-            int org = 7001;
+            int org = top + 100000;
             Site.Exec("insert into ce_erppermission(OrgID,PostID,ModularID) values(" + org + ",0," + top + ")");
 
             var tree = Site.Anonymous().Json("GetPurview.ashx?type=modular")[0];
@@ -53,7 +53,7 @@ namespace Tests
             var client = Site.Anonymous();
             int a = Modular("CE_ErpModular", "A", 0), b = Modular("CE_ErpModular", "B", 0);
             string ids = a + "," + b;
-            int org = 7100, post = 7101, staff = 7102;
+            int org = a + 100000, post = a + 100001, staff = a + 100002;
 
             Assert.Equal("success", (string)client.Json("SetPurview.ashx", Form("orgrights", org, ids))["type"]);
             Assert.Equal(ids, (string)client.Json("GetPurview.ashx?type=org_pms&oId=" + org)["msg"]);
