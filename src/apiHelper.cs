@@ -268,9 +268,16 @@ namespace SiteCore
         /// </summary>
         public static string API_GetWaybill(string cpCode, string ctid)
         {
-            string raw;
-            try { raw = taobaoHelper.CainiaoWaybillIiGet(cpCode, TemplateUrl(cpCode), ctid); }
-            catch (KeyNotFoundException) { return ErrorJson("invalid-sessionkey", "订单店铺未授权"); }
+            string raw = null;
+            for (int i = 0; raw == null; i++)
+                try { raw = taobaoHelper.CainiaoWaybillIiGet(cpCode, TemplateUrl(cpCode), ctid); }
+                catch (KeyNotFoundException)
+                {
+                    if (i > 0) return ErrorJson("invalid-sessionkey", "订单店铺未授权");
+                    // 店铺可能是之后授权的: 清掉授权列表的缓存 (Redis erp_shpkey 与进程内), 重读一次
+                    Redis.erpRedis.RedisHelper.StringSet<object>("erp_shpkey", null);
+                    taobaoHelper.ShopKeyDics.Clear();
+                }
             if (raw == "") return ErrorJson("isv.trade-not-exist", "找不到订单" + ctid);
             JObject jo = Parse(raw);
             JArray content = new JArray();
