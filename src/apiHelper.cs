@@ -57,9 +57,15 @@ namespace SiteCore
         static bool Authorized(string shop)
         {
             if (string.IsNullOrEmpty(shop) || taobaoHelper.ShopKeyDics.ContainsKey(shop)) return !string.IsNullOrEmpty(shop);
+            ReloadShopKeys();
+            return taobaoHelper.ShopKeyDics.ContainsKey(shop);
+        }
+
+        /// <summary>清掉授权列表的缓存 (Redis erp_shpkey 与进程内), 下次使用时重读店铺表</summary>
+        static void ReloadShopKeys()
+        {
             Redis.erpRedis.RedisHelper.KeyDelete("erp_shpkey");
             taobaoHelper.ShopKeyDics.Clear();
-            return taobaoHelper.ShopKeyDics.ContainsKey(shop);
         }
 
         /// <summary>订单所在店铺的 SessionKey, 找不到时用第一个已授权店铺 (电子面单账户)</summary>
@@ -283,9 +289,8 @@ namespace SiteCore
                 catch (KeyNotFoundException)
                 {
                     if (i > 0) return ErrorJson("invalid-sessionkey", "订单店铺未授权");
-                    // 店铺可能是之后授权的: 清掉授权列表的缓存 (Redis erp_shpkey 与进程内), 重读一次
-                    Redis.erpRedis.RedisHelper.StringSet<object>("erp_shpkey", null);
-                    taobaoHelper.ShopKeyDics.Clear();
+                    // 店铺可能是之后授权的: 重读一次授权列表
+                    ReloadShopKeys();
                 }
             if (raw == "") return ErrorJson("isv.trade-not-exist", "找不到订单" + ctid);
             JObject jo = Parse(raw);
