@@ -24,7 +24,7 @@ namespace SqlServerStandIn
         static readonly HashSet<string> Reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "user", "order", "group", "desc", "asc", "end", "table", "select", "where", "from", "to", "limit", "offset", "check", "column", "default", "primary", "references", "all", "any", "case", "cast", "do", "else", "for", "in", "into", "on", "or", "and", "not", "null", "only", "some", "then", "union", "unique", "using", "when", "with", "window", "having", "analyse", "analyze", "both", "leading", "trailing", "constraint", "current_user", "session_user", "foreign", "grant", "true", "false", "array", "collate", "create", "distinct", "except", "fetch", "intersect", "lateral", "placing", "returning", "symmetric", "variadic" };
 
         /// <summary>Rewrites a batch (or a fragment) and adds to <paramref name="names"/> the spelling of the names
-        /// the select lists and AS aliases write (lower case → as written; the first one wins).</summary>
+        /// the select lists and AS aliases write (lower case → as written; the last AS alias, else the first select-list name).</summary>
         public static string Rewrite(string sql, IDictionary<string, string> names = null)
         {
             int i = 0;
@@ -108,7 +108,8 @@ namespace SqlServerStandIn
                 if (n.K == '(') Process(n.Kids, names);
                 if (W(n, "select")) inList = true;
                 else if (W(n, "from")) inList = false;
-                else if (n.K == 'w' && (inList || W(At(l, Prev(l, i)), "as")) && !names.ContainsKey(n.T.ToLowerInvariant())) names[n.T.ToLowerInvariant()] = n.T;
+                else if (n.K == 'w' && W(At(l, Prev(l, i)), "as")) names[n.T.ToLowerInvariant()] = n.T; // an alias names the result column
+                else if (n.K == 'w' && inList && !names.ContainsKey(n.T.ToLowerInvariant())) names[n.T.ToLowerInvariant()] = n.T;
             }
             for (int i = 0; i < l.Count; i++)
             {
