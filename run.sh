@@ -40,7 +40,7 @@ start_db() { # fresh=1 drops the databases first
     runuser -u postgres -- "$PGBIN/initdb" -D "$RUN/pg" -A trust -U postgres -E UTF8 >/dev/null
   fi
   chown postgres "$RUN"
-  runuser -u postgres -- "$PGBIN/pg_ctl" -D "$RUN/pg" -o "-p $PG_PORT -k $RUN -c listen_addresses=127.0.0.1 -c datestyle=iso,mdy" -l "$RUN/pg.log" -w start >/dev/null
+  runuser -u postgres -- "$PGBIN/pg_ctl" -D "$RUN/pg" -o "-p $PG_PORT -k $RUN -c listen_addresses=127.0.0.1 -c datestyle=iso,mdy" -l "$RUN/pg.log" -w start >/dev/null 2>&1
   for db in erp_main:main erp_gps:erp; do
     if [ "${1:-0}" = 1 ]; then psqlc -c "drop database if exists ${db%%:*}" postgres; fi
     psqlc -d postgres -tAc "select 1 from pg_database where datname='${db%%:*}'" | grep -q 1 || load_db "${db%%:*}" "${db##*:}"
