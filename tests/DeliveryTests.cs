@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -12,7 +11,6 @@ namespace Tests
     public class DeliveryTests
     {
         private static long seq = DateTime.Now.Ticks / 10000 % 1000000000000;
-        private static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Site.OutsideUrl) };
         private readonly string name = "dv" + Guid.NewGuid().ToString("N").Substring(0, 10);
         private readonly Client user;
         private readonly int supplier;
@@ -25,12 +23,7 @@ namespace Tests
         }
 
         private static string Num() { return (++seq).ToString(); }
-        private static JToken Out(string path, object body = null)
-        {
-            return JToken.Parse(body == null ? http.GetStringAsync(path).Result
-                : http.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8)).Result.Content.ReadAsStringAsync().Result);
-        }
-        private static JToken State(string kind) { return Out("_state")[kind]; }
+        private static JToken State(string kind) { return Site.Outside("_state")[kind]; }
         private static JToken Shipment(string tid) { return State("shipments").LastOrDefault(s => (string)s["tid"] == tid); }
         private static object Col(string col, string ctid) { return Site.Scalar("select " + col + " from CE_ErpTradeCell where ctid_='" + ctid + "'"); }
         private static long Count(string sql) { return Convert.ToInt64(Site.Scalar("select count(*) from " + sql)); }
@@ -42,8 +35,8 @@ namespace Tests
             Site.Exec(string.Format("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id) values('{0}','{1}','1')", nick, pos));
             Site.Exec(string.Format("insert into CE_ErpTrade(tid,status,type,posCode,seller_nick,buyer_nick,receiver_name,receiver_mobile,receiver_state,receiver_city,receiver_district,receiver_address) " +
                 "values('{0}','WAIT_SELLER_SEND_GOODS','{1}','{2}','{3}','买家{0}','王五','13900000000','浙江省','杭州市','西湖区','文三路1号')", tid, type, pos, nick));
-            Out("_seed/shops", new { nick, session = pos });
-            Out("_seed/trades", new { tid, seller_nick = nick, status = taobaoStatus });
+            Site.Outside("_seed/shops", new { nick, session = pos });
+            Site.Outside("_seed/trades", new { tid, seller_nick = nick, status = taobaoStatus });
             return tid;
         }
 
@@ -183,7 +176,7 @@ namespace Tests
         }
         private JToken Print(string ctid, string cp = "YTO", string together = "0")
         {
-            Out("_seed/accounts", new { cp_code = "YTO", quantity = 1000000, branch_code = "B1" });
+            Site.Outside("_seed/accounts", new { cp_code = "YTO", quantity = 1000000, branch_code = "B1" });
             return Post("set_erp_printwaybill", "ctid", ctid, "cpcode", cp, "cpname", "圆通速递", "together", together);
         }
         private static string[] Waybills(string tid) { return State("waybills").Children<JProperty>().Where(w => (string)w.Value["trade_order_list"]?[0] == tid).Select(w => w.Name).ToArray(); }
@@ -244,7 +237,7 @@ namespace Tests
         public void CainiaoLinkWaybillShipsTheCell()
         {
             string tid = Trade(), ctid = Cell(tid, tid + "01"), cp = "C" + tid;
-            Out("_seed/accounts", new { cp_code = cp, quantity = 5 });
+            Site.Outside("_seed/accounts", new { cp_code = cp, quantity = 5 });
             Func<string, JToken> print = c => Post("set_erp_printwaybill_cn", "ctid", ctid, "cpcode", c, "cpname", "链路快递", "tempurl", "http://tpl/" + c);
             var r = print(cp);
             Assert.Equal(1, (int)r["success"]);

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using SiteCore;
-using StackExchange.Redis;
 using Xunit;
 
 namespace Tests
@@ -17,9 +14,6 @@ namespace Tests
     /// <summary>Taobao order intake (TMC queue drained by the site's timer), the refund fetch and tmcHelper's topic handlers.</summary>
     public class IntakeTests
     {
-        private static readonly HttpClient outside = new HttpClient { BaseAddress = new Uri(Site.OutsideUrl) };
-        private static readonly Lazy<IDatabase> redis = new Lazy<IDatabase>(() =>
-            ConnectionMultiplexer.Connect("127.0.0.1:" + (Environment.GetEnvironmentVariable("REDIS_PORT") ?? "56379")).GetDatabase());
         private readonly string u = Guid.NewGuid().ToString("N").Substring(0, 10);
         private readonly string shop, kf, prod;
 
@@ -32,6 +26,7 @@ namespace Tests
                 "insert into CE_ErpUser(UserName,Name,Account,Tb) values('{2}','{2}','{2}','旺{1}');" +
                 "insert into CE_ErpProduct(uuid) values('{3}');insert into CE_ErpProduct(uuid) select 'logo' where not exists (select 1 from CE_ErpProduct where uuid='logo')",
                 shop, u, kf, prod));
+            Seed("shops", new { nick = shop, session = "sess" + u });
         }
 
         private static object[] Row(string sql)
@@ -85,22 +80,19 @@ namespace Tests
 
         private static void Seed(string kind, object data)
         {
-            outside.PostAsync("_seed/" + kind, new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            Site.Outside("_seed/" + kind, data);
         }
-
-        private static JToken Outside(string path) { return JToken.Parse(outside.GetStringAsync(path).Result); }
 
         private static JArray Calls(string path, string contains)
         {
-            return new JArray(Outside("_calls").Where(c => (string)c["path"] == path && ((string)c["body"]).Contains(contains)));
+            return new JArray(Site.Outside("_calls").Where(c => (string)c["path"] == path && ((string)c["body"]).Contains(contains)));
         }
 
-        /// <summary>The shop known to the Taobao stand-in by its session; the shops' session keys read afresh (they are cached in Redis and in memory).</summary>
+        /// <summary>The shops' session keys read afresh (they are cached in Redis and in memory).</summary>
         private void TaobaoShop()
         {
-            Seed("shops", new { nick = shop, session = "sess" + u });
             typeof(taobaoHelper).GetField("_shopKeyDics", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            redis.Value.KeyDelete("erp_shpkey");
+            Site.Redis.KeyDelete("erp_shpkey");
         }
 
         /// <summary>A trade with one order line and its cell (ctid = tid), as the intake leaves it.</summary>
@@ -141,7 +133,7 @@ namespace Tests
                     "from CE_ErpTradeCell a join CE_ErpTradeCell b on b.ctid_='C2_" + tid + "' and b.ProductId=" + Id("CE_ErpProduct", "uuid='" + prod + "'") + " where a.ctid_='C1_" + tid + "'"));
             Assert.Equal(2, Count("CE_ErpTradeCell where tid='" + tid + "'"));
             Assert.Equal(tid, Site.Scalar("select lastTid from CE_ErpCustomer where buyer_nick='小" + u + "' and seller_nick='" + shop + "'"));
-            Assert.Contains("spu" + tid, Outside("_state")["forms"]["spu"].ToString());
+            Assert.Contains("spu" + tid, Site.Outside("_state")["forms"]["spu"].ToString());
 
             Assert.Equal(new object[] { 6, 1, Convert.ToInt32(webConfig.SampleOrderSupplier) }, Row("select OrderState,IsXianHuo,SupplierId from CE_ErpTradeCell where ctid_='" + stock + "'"));
         }

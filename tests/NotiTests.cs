@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -14,23 +12,13 @@ namespace Tests
         private static long seq = DateTime.Now.Ticks / 10000 % 1000000000000;
         private static string Num() { return (++seq).ToString(); }
 
-        private static JToken Outside(string path, string json = null)
-        {
-            using (var http = new HttpClient())
-            {
-                var r = json == null ? http.GetAsync(Site.OutsideUrl + path).Result
-                    : http.PostAsync(Site.OutsideUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
-                return JToken.Parse(r.Content.ReadAsStringAsync().Result);
-            }
-        }
-
         /// <summary>A trade in the database and at the Taobao stand-in (waiting to be shipped), its shop authorised by posCode.</summary>
         private static string Trade(string status = "WAIT_SELLER_SEND_GOODS")
         {
             string tid = Num(), shop = "店" + tid, pos = "pos" + tid;
             Site.Exec(string.Format("insert into CE_ErpTrade(tid,status,posCode,seller_nick,buyer_nick) values('{0}','PAID','{1}','{2}','买家{0}')", tid, pos, shop));
-            Outside("_seed/shops", new JObject { ["nick"] = shop, ["session"] = pos }.ToString());
-            Outside("_seed/trades", new JObject { ["tid"] = tid, ["seller_nick"] = shop, ["status"] = status }.ToString());
+            Site.Outside("_seed/shops", new JObject { ["nick"] = shop, ["session"] = pos }.ToString());
+            Site.Outside("_seed/trades", new JObject { ["tid"] = tid, ["seller_nick"] = shop, ["status"] = status }.ToString());
             return tid;
         }
 
@@ -51,7 +39,7 @@ namespace Tests
             return Site.Anonymous().Json("noti.ashx?t=" + method, form);
         }
 
-        private static JToken Shipment(string tid) { return Outside("_state")["shipments"].LastOrDefault(s => (string)s["tid"] == tid); }
+        private static JToken Shipment(string tid) { return Site.Outside("_state")["shipments"].LastOrDefault(s => (string)s["tid"] == tid); }
 
         [Theory]
         [InlineData("LT_ERP_delivery_push", "裕恒")]
@@ -133,7 +121,7 @@ namespace Tests
             Assert.Equal("{\"tel\":\"2\"}", (string)read["CeErpOrderFormData"]["content"]);
             Assert.Equal(memo, (string)read["tradeCell"]["ctid"]);
 
-            var design = Outside("_state")["designOrders"];
+            var design = Site.Outside("_state")["designOrders"];
             Assert.Equal("名片 两盒", (string)design[memo]["data"]["sellerMemo"]);
             Assert.Equal("设计店" + tid, (string)design[memo]["data"]["shopName"]);
             Assert.Null(design[plain]);
@@ -146,7 +134,7 @@ namespace Tests
         {
             string title = "监控" + Num();
             Assert.Equal("已发送", (string)Post("sendNotify", "title", title, "oid", "9001")["msg"]);
-            var m = Outside("_state")["wxMessages"].Single(x => (string)x["message"]["data"]["first"]["value"] == title);
+            var m = Site.Outside("_state")["wxMessages"].Single(x => (string)x["message"]["data"]["first"]["value"] == title);
             Assert.Equal("9001", (string)m["message"]["data"]["keyword1"]["value"]);
             Assert.Equal("error", (string)Post("sendNotify", "oid", "9001")["type"]);
         }

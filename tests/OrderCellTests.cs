@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -49,15 +47,6 @@ namespace Tests
             Assert.Equal(ctids.Length, (int)list["total"]);
         }
 
-        private static JToken Outside(string path, string json = null)
-        {
-            using (var http = new HttpClient())
-            {
-                var r = json == null ? http.GetAsync(Site.OutsideUrl + path).Result : http.PostAsync(Site.OutsideUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
-                return JToken.Parse(r.Content.ReadAsStringAsync().Result);
-            }
-        }
-
         private static int Logs(string ctid, string content) { return Convert.ToInt32(Site.Scalar("select count(*) from CE_ErpTradeLog where ctid_='" + ctid + "' and Content='" + content + "'")); }
 
         private static int Supplier() { return Site.Id("insert into CE_ErpSupplier(ComName) values('供" + U() + "')"); }
@@ -88,9 +77,9 @@ namespace Tests
 
             // cancelled at the supplier first, then back to designing
             string atSupplier = Cell(shop, 3, "OrderState=6");
-            Outside("_seed/supplierOrders", "{LTOrderId:'" + atSupplier + "',status:'placed'}");
+            Site.Outside("_seed/supplierOrders", "{LTOrderId:'" + atSupplier + "',status:'placed'}");
             Assert.Equal("success", (string)Call(admin, "cyt_erp_returnreason", "ctid", atSupplier, "returnreason", "取消")["type"]);
-            Assert.Equal("cancelled", (string)Outside("_state")["supplierOrders"][atSupplier]["status"]);
+            Assert.Equal("cancelled", (string)Site.Outside("_state")["supplierOrders"][atSupplier]["status"]);
             Assert.Equal("4|2", Q("select OrderState||'|'||IsReturn from CE_ErpTradeCell where ctid_='" + atSupplier + "'"));
             Assert.Equal(1, Logs(atSupplier, "退单：取消"));
 
@@ -143,11 +132,11 @@ namespace Tests
             Rows(Call(admin, "get_erp_demoorderlist", "shopname", shop), sample);
 
             Site.Exec("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id) values('" + shop + "','k" + shop + "','1')");
-            Outside("_seed/shops", "{nick:'" + shop + "',session:'k" + shop + "'}");
-            Outside("_seed/trades", "{tid:'" + tb + "',seller_nick:'" + shop + "',seller_memo:'原备注'}");
+            Site.Outside("_seed/shops", "{nick:'" + shop + "',session:'k" + shop + "'}");
+            Site.Outside("_seed/trades", "{tid:'" + tb + "',seller_nick:'" + shop + "',seller_memo:'原备注'}");
             Assert.Equal("success", (string)Call(admin, "save_erp_checkmemo", "ctid", tb, "CheckMemo", "查过")["type"]);
             Assert.Equal("查过", Q("select CheckMemo from CE_ErpTradeCell where ctid_='" + tb + "'"));
-            Assert.Equal("原备注-查过", (string)Outside("_state")["trades"][tb]["seller_memo"]);
+            Assert.Equal("原备注-查过", (string)Site.Outside("_state")["trades"][tb]["seller_memo"]);
             Assert.Equal(1, Logs(tb, "修改查单备注-查过"));
             Assert.Equal("error", (string)Call(admin, "save_erp_checkmemo", "ctid", "x" + shop)["type"]);
         }
@@ -219,7 +208,7 @@ namespace Tests
                 Assert.Equal("已发货无法打回！", (string)Call(admin, t, "ctid", shipped, "returnreason", "r")["msg"]);
             Assert.Equal("7|0", Q("select OrderState||'|'||IsReturn from CE_ErpTradeCell where ctid_='" + shipped + "'"));
 
-            Outside("_seed/supplierOrders", "{LTOrderId:'" + refused + "',status:'shipped'}");
+            Site.Outside("_seed/supplierOrders", "{LTOrderId:'" + refused + "',status:'shipped'}");
             var r = Call(admin, "cyt_erp_returnreason", "ctid", refused, "returnreason", "r");
             Assert.Equal("error", (string)r["type"]);
             Assert.Equal("订单已发货，无法取消", (string)r["msg"]);

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using BizCom;
 using Newtonsoft.Json.Linq;
 using SiteCore;
@@ -18,16 +16,10 @@ namespace Tests
     /// checked at the outside stand-in (/_state, /_calls) and in the database.</summary>
     public class OutsideCallTests
     {
-        private static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Site.OutsideUrl) };
         private static long seq = DateTime.Now.Ticks % 100000000000L;
 
         private static string U() { return Guid.NewGuid().ToString("N").Substring(0, 10); }
-        private static JToken Out(string path, object body = null)
-        {
-            return JToken.Parse(body == null ? http.GetStringAsync(path).Result
-                : http.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8)).Result.Content.ReadAsStringAsync().Result);
-        }
-        private static JToken State(string kind) { return Out("_state")[kind]; }
+        private static JToken State(string kind) { return Site.Outside("_state")[kind]; }
         private static int Count(string sql) { return Convert.ToInt32(Site.Scalar(sql)); }
 
         /// <summary>taobaoHelper's cache of shop keys emptied, and Redis erp_shpkey: the next use reads the shops table.</summary>
@@ -43,7 +35,7 @@ namespace Tests
             Site.Exec(string.Format("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id,taobao_user_nick) select '{0}','s{1}','1','{0}' " +
                 "where not exists (select 1 from CE_ErpShop where ShopName='{0}')", nick, U()));
             string session = (string)Site.Scalar("select AppSecret from CE_ErpShop where ShopName='" + nick + "'");
-            Out("_seed/shops", new { nick, session });
+            Site.Outside("_seed/shops", new { nick, session });
             ReloadShopKeys();
             return session;
         }
@@ -52,7 +44,7 @@ namespace Tests
         private static string Trade(string nick)
         {
             string tid = (++seq).ToString();
-            Out("_seed/trades", new { tid, seller_nick = nick, buyer_nick = "买家" + tid, status = "WAIT_SELLER_SEND_GOODS", payment = "12.00",
+            Site.Outside("_seed/trades", new { tid, seller_nick = nick, buyer_nick = "买家" + tid, status = "WAIT_SELLER_SEND_GOODS", payment = "12.00",
                 created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), orders = new { order = new[] { new { oid = tid + "1", status = "WAIT_SELLER_SEND_GOODS" } } } });
             return tid;
         }
@@ -77,7 +69,7 @@ namespace Tests
             Assert.Equal(nick, (string)full.SelectToken("trade_fullinfo_get_response.trade.seller_nick"));
             Assert.Equal("isv.trade-not-exist", (string)JObject.Parse(taobaoHelper.TradeFullinfoGet(session, "1" + tid)).SelectToken("error_response.sub_code"));
             Assert.Equal("invalid-sessionkey", (string)JObject.Parse(taobaoHelper.TradeFullinfoGet("bad" + session, tid)).SelectToken("error_response.sub_code"));
-            var call = Out("_calls").Last(c => (string)c["form"]["methodName"] == "taobao.trade.fullinfo.get");
+            var call = Site.Outside("_calls").Last(c => (string)c["form"]["methodName"] == "taobao.trade.fullinfo.get");
             Assert.Equal("bad" + session, (string)call["form"]["SessionKey"]);
             Assert.Equal(tid, (string)call["decoded"]["tid"]);
             // apiHelper hands the trade on as {response:{data:{content:[…]}}}
@@ -90,7 +82,7 @@ namespace Tests
             DateTime day = DateTime.Today.AddDays(-1);
             Func<string, DateTime, object> refund = (id, at) => new { refund_id = id, tid, oid = tid + "1", seller_nick = nick, buyer_nick = "买家", status = "WAIT_SELLER_AGREE",
                 refund_fee = "12.00", payment = "12.00", desc = "不想要了", has_good_return = false, created = at.ToString("yyyy-MM-dd HH:mm:ss"), modified = at.ToString("yyyy-MM-dd HH:mm:ss") };
-            Out("_seed/refunds", new[] { refund("r" + tid, day.AddHours(10)), refund("q" + tid, day.AddDays(-2)) });
+            Site.Outside("_seed/refunds", new[] { refund("r" + tid, day.AddHours(10)), refund("q" + tid, day.AddDays(-2)) });
             var refunds = Newtonsoft.Json.JsonConvert.DeserializeObject<SiteCore.taoObj.Refunds_receive_get_response_Obj>(
                 taobaoHelper.RefundsReceiveGet(session, day, day.AddDays(1).AddSeconds(-1))).refunds_receive_get_response.refunds.refund;
             Assert.Equal("r" + tid, refunds.Single().refund_id);
@@ -159,7 +151,7 @@ namespace Tests
             string nick = "店" + U(), cp = "C" + U().ToUpper();
             Shop(nick);
             Shop("芳儒旗舰店");
-            Out("_seed/accounts", new { cp_code = cp, quantity = 2, branch_code = "B1" });
+            Site.Outside("_seed/accounts", new { cp_code = cp, quantity = 2, branch_code = "B1" });
             var cell = Cell(nick);
             Func<JToken> account = () => JObject.Parse(taobaoHelper.TaobaoWlbWaybillISearch()).SelectTokens("$..waybill_apply_subscription_info[*]")
                 .Single(s => (string)s["cp_code"] == cp).SelectToken("branch_account_cols.waybill_branch_account[0]");

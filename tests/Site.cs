@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using StackExchange.Redis;
@@ -23,6 +24,17 @@ namespace Tests
         public static readonly string ErpDb = "Host=127.0.0.1;Port=" + pgPort + ";Database=erp_gps;Username=postgres";
         private static readonly Lazy<ConnectionMultiplexer> redis = new Lazy<ConnectionMultiplexer>(() =>
             ConnectionMultiplexer.Connect("127.0.0.1:" + (Environment.GetEnvironmentVariable("REDIS_PORT") ?? "56379")));
+        private static readonly HttpClient outside = new HttpClient { BaseAddress = new Uri(OutsideUrl) };
+
+        public static IDatabase Redis { get { return redis.Value.GetDatabase(); } }
+
+        /// <summary>The outside stand-in: GET path, or POST body (JSON text or an object) to it.</summary>
+        public static JToken Outside(string path, object body = null)
+        {
+            string json = body as string ?? (body == null ? null : JToken.FromObject(body).ToString());
+            var r = json == null ? outside.GetAsync(path).Result : outside.PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+            return JToken.Parse(r.Content.ReadAsStringAsync().Result);
+        }
 
         static Site()
         {
@@ -66,7 +78,7 @@ namespace Tests
         public static Client Login(string userName)
         {
             string ticket = Guid.NewGuid().ToString("N");
-            redis.Value.GetDatabase().StringSet("dl_" + userName, ticket);
+            Redis.StringSet("dl_" + userName, ticket);
             return new Client("User=" + Uri.EscapeDataString(userName) + "&Ticket=" + ticket);
         }
 
