@@ -49,6 +49,7 @@ start_db() { # fresh=1 drops the databases first
 
 start() {
   start_db "${1:-0}"
+  if [ "${1:-0}" = 1 ]; then psqlc -d erp_main -f "$ROOT/tests/shops.sql" >/dev/null; fi
   redis-server --port $REDIS_PORT --bind 127.0.0.1 --daemonize yes --dir "$RUN" --pidfile "$RUN/redis.pid" --save '' --logfile "$RUN/redis.log"
   until redis-cli -p $REDIS_PORT ping >/dev/null 2>&1; do sleep 0.2; done
   if [ "${1:-0}" = 1 ]; then redis-cli -p $REDIS_PORT flushall >/dev/null; fi

@@ -27,7 +27,7 @@ namespace SiteCore
         private static void RefundTick()
         {
             string today = DateTime.Now.ToString("yyyy-MM-dd");
-            if (refundDay == today || string.CompareOrdinal(DateTime.Now.ToString("HH:mm"), webConfig.Refund_Time) < 0) return;
+            if (refundDay == today || DateTime.Now.ToString("HH:mm") != webConfig.Refund_Time) return;
             refundDay = today;
             taobaoHelper.GetAndHandleRefunds();
         }

@@ -33,7 +33,6 @@ namespace SiteCore
     public class HttpResult
     {
         public string Html { get; set; }
-        public HttpStatusCode StatusCode { get; set; }
     }
 
     /// <summary>
@@ -68,7 +67,6 @@ namespace SiteCore
                 using (response)
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), item.Encoding ?? Encoding.UTF8))
                 {
-                    result.StatusCode = response.StatusCode;
                     result.Html = reader.ReadToEnd();
                 }
             }

@@ -19,8 +19,6 @@ namespace SiteCore
         static HttpHelper tb_http = new HttpHelper();
         /// <summary>取号得到的面单: 单号 → { cpCode, ctid, printData }</summary>
         static readonly Dictionary<string, string[]> waybills = new Dictionary<string, string[]>();
-        /// <summary>快递公司 → 标准模板地址</summary>
-        static readonly Dictionary<string, string> templates = new Dictionary<string, string>();
 
         #region 店铺授权
         /// <summary>店铺名或 posCode (店铺 AppSecret) 对应的 SessionKey</summary>
@@ -53,36 +51,16 @@ namespace SiteCore
             return t == null ? "" : t.seller_nick;
         }
 
-        /// <summary>店铺已授权; 不在缓存的授权列表里时重读一次列表 (店铺可能是之后授权的)</summary>
-        static bool Authorized(string shop)
-        {
-            if (string.IsNullOrEmpty(shop) || taobaoHelper.ShopKeyDics.ContainsKey(shop)) return !string.IsNullOrEmpty(shop);
-            ReloadShopKeys();
-            return taobaoHelper.ShopKeyDics.ContainsKey(shop);
-        }
-
-        /// <summary>清掉授权列表的缓存 (Redis erp_shpkey 与进程内), 下次使用时重读店铺表</summary>
-        static void ReloadShopKeys()
-        {
-            Redis.erpRedis.RedisHelper.KeyDelete("erp_shpkey");
-            taobaoHelper.ShopKeyDics.Clear();
-        }
-
         /// <summary>订单所在店铺的 SessionKey, 找不到时用第一个已授权店铺 (电子面单账户)</summary>
         static string SessionOfCtid(string ctid)
         {
-            DataTable dt = DbHelper.DbConn.ExecuteDataset("select seller_nick from view_erptradecell where ctid='" + Q(ctid) + "'").Tables[0];
+            DataTable dt = DbHelper.DbConn.ExecuteDataset("select seller_nick from view_erptradecell where ctid='" + commonHelper.Q(ctid) + "'").Tables[0];
             if (dt.Rows.Count > 0) return SessionOf(dt.Rows[0]["seller_nick"].ToString());
             return taobaoHelper.ShopKeyDics.Values.FirstOrDefault() ?? "";
         }
         #endregion
 
         #region 通用
-        static string Q(string s)
-        {
-            return (s ?? "").Replace("'", "''");
-        }
-
         static JObject Parse(string s)
         {
             try { return JObject.Parse(s ?? ""); }
@@ -137,7 +115,7 @@ namespace SiteCore
         /// </summary>
         public static string API_LogisticsOnlineSend(string tid, string posCode, string companyCode, string outSid)
         {
-            string raw = taobaoHelper.LogisticsOnlineSend(Session(tid, posCode), tid, companyCode, outSid);
+            string raw = taobaoHelper.LogisticsOnlineSend(Session(tid, posCode), tid, commonHelper.GetD3ComCode(companyCode, companyCode), outSid);
             return IsSuccess(Parse(raw)) ? "发货成功:" + raw : raw;
         }
 
@@ -162,7 +140,6 @@ namespace SiteCore
                 f = t == null ? 0 : t.seller_flag;
             }
             string shop = ShopOf(tid, posCode);
-            if (!Authorized(shop)) return ErrorJson("invalid-sessionkey", "店铺未授权:" + shop);
             return taobaoHelper.TradeMemoUpdate(tid, shop, f, memo ?? "");
         }
         #endregion
@@ -268,14 +245,10 @@ namespace SiteCore
         /// <summary>快递公司的标准模板地址</summary>
         static string TemplateUrl(string cpCode)
         {
-            string url;
-            lock (templates) if (templates.TryGetValue(cpCode ?? "", out url)) return url;
             JObject jo = Parse(API_PrintTemplate());
             JToken r = jo == null ? null : jo.SelectTokens("$..standard_template_result[*]").FirstOrDefault(x => (string)x["cp_code"] == cpCode);
             JToken t = r == null ? null : r.SelectToken("$..standard_template_url");
-            if (t == null) return "";
-            lock (templates) templates[cpCode] = (string)t;
-            return (string)t;
+            return t == null ? "" : (string)t;
         }
 
         /// <summary>
@@ -283,15 +256,7 @@ namespace SiteCore
         /// </summary>
         public static string API_GetWaybill(string cpCode, string ctid)
         {
-            string raw = null;
-            for (int i = 0; raw == null; i++)
-                try { raw = taobaoHelper.CainiaoWaybillIiGet(cpCode, TemplateUrl(cpCode), ctid); }
-                catch (KeyNotFoundException)
-                {
-                    if (i > 0) return ErrorJson("invalid-sessionkey", "订单店铺未授权");
-                    // 店铺可能是之后授权的: 重读一次授权列表
-                    ReloadShopKeys();
-                }
+            string raw = taobaoHelper.CainiaoWaybillIiGet(cpCode, TemplateUrl(cpCode), ctid);
             if (raw == "") return ErrorJson("isv.trade-not-exist", "找不到订单" + ctid);
             JObject jo = Parse(raw);
             JArray content = new JArray();
@@ -316,9 +281,10 @@ namespace SiteCore
             string[] w;
             lock (waybills) if (waybills.TryGetValue(code, out w)) return w;
             w = new[] { "", "", "" };
-            DataTable dt = DbHelper.DbConn.ExecuteDataset(string.Format("select top 1 ctid,LastBillCpCode from CE_ErpTradeCell where LastBillWaybillCode='{0}' or OutSid like '%{0}%' order by ID desc", Q(code))).Tables[0];
+            if (code == "") return w;
+            DataTable dt = DbHelper.DbConn.ExecuteDataset(string.Format("select top 1 ctid,LastBillCpCode from CE_ErpTradeCell where LastBillWaybillCode='{0}' or OutSid like '%{0}%' order by ID desc", commonHelper.Q(code))).Tables[0];
             if (dt.Rows.Count > 0) { w[1] = dt.Rows[0]["ctid"].ToString(); w[0] = dt.Rows[0]["LastBillCpCode"].ToString(); }
-            dt = DbHelper.DbConn.ExecuteDataset(string.Format("select top 1 tid,company_code from CE_ErpExpressInfo where out_sid like '%{0}%' order by ID desc", Q(code))).Tables[0];
+            dt = DbHelper.DbConn.ExecuteDataset(string.Format("select top 1 tid,company_code from CE_ErpExpressInfo where out_sid like '%{0}%' order by ID desc", commonHelper.Q(code))).Tables[0];
             if (dt.Rows.Count > 0)
             {
                 if (w[1] == "") w[1] = dt.Rows[0]["tid"].ToString();

@@ -13,7 +13,7 @@ namespace SiteCore
     /// </summary>
     public class commonHelper
     {
-        static string Q(string s)
+        internal static string Q(string s)
         {
             return (s ?? "").Replace("'", "''");
         }

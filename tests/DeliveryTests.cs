@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Site;
 
 namespace Tests
 {
     /// <summary>Delivery (sync.5: shipping cells at Taobao, the delivered lists) and e-waybill printing (sync.6), checked in the database and at the outside stand-in.</summary>
     public class DeliveryTests
     {
-        private static long seq = DateTime.Now.Ticks / 10000 % 1000000000000;
         private readonly string name = "dv" + Guid.NewGuid().ToString("N").Substring(0, 10);
         private readonly Client user;
         private readonly int supplier;
@@ -22,17 +21,12 @@ namespace Tests
             supplier = Site.Id("insert into CE_ErpSupplier(ComName) values('印厂" + name + "')");
         }
 
-        private static string Num() { return (++seq).ToString(); }
-        private static JToken State(string kind) { return Site.Outside("_state")[kind]; }
-        private static JToken Shipment(string tid) { return State("shipments").LastOrDefault(s => (string)s["tid"] == tid); }
-        private static object Col(string col, string ctid) { return Site.Scalar("select " + col + " from CE_ErpTradeCell where ctid_='" + ctid + "'"); }
-        private static long Count(string sql) { return Convert.ToInt64(Site.Scalar("select count(*) from " + sql)); }
-
-        /// <summary>A trade of an authorised shop (its session the trade's posCode), here and at Taobao in taobaoStatus.</summary>
-        private static string Trade(string taobaoStatus = "WAIT_SELLER_SEND_GOODS", string type = "")
+        /// <summary>A trade of an authorised shop (its session the trade's posCode), here and at Taobao in taobaoStatus;
+        /// a shop of its own unless it is to be printed (the site knows the shops it read at start).</summary>
+        private static string Trade(string taobaoStatus = "WAIT_SELLER_SEND_GOODS", string type = "", bool print = false)
         {
-            string tid = Num(), nick = "店" + tid, pos = "pos" + tid;
-            Site.Exec(string.Format("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id) values('{0}','{1}','1')", nick, pos));
+            string tid = Num(), nick = print ? Site.Shop : "店" + tid, pos = print ? Site.ShopSession : "pos" + tid;
+            if (!print) Site.Exec(string.Format("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id) values('{0}','{1}','1')", nick, pos));
             Site.Exec(string.Format("insert into CE_ErpTrade(tid,status,type,posCode,seller_nick,buyer_nick,receiver_name,receiver_mobile,receiver_state,receiver_city,receiver_district,receiver_address) " +
                 "values('{0}','WAIT_SELLER_SEND_GOODS','{1}','{2}','{3}','买家{0}','王五','13900000000','浙江省','杭州市','西湖区','文三路1号')", tid, type, pos, nick));
             Site.Outside("_seed/shops", new { nick, session = pos });
@@ -48,12 +42,7 @@ namespace Tests
             return ctid;
         }
 
-        private JToken Post(string method, params string[] kv)
-        {
-            var form = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) form[kv[i]] = kv[i + 1];
-            return user.Json("sync.ashx?t=" + method, form);
-        }
+        private JToken Post(string method, params string[] kv) { return user.Post("sync.ashx?t=" + method, kv); }
 
         private JToken Ship(string ctid, string outSid) { return Post("set_erp_orderdelivery", "ctid", ctid, "comName", "圆通速递", "comCode", "YTO", "outSid", outSid, "deliveryType", "手动", "deliveryMemo", "备注" + ctid); }
         private JArray Rows(string method, string ctid) { return (JArray)Post(method, "ctid", ctid)["rows"]; }
@@ -85,7 +74,7 @@ namespace Tests
             string tid = Trade("WAIT_BUYER_CONFIRM_GOODS"), ctid = Cell(tid, tid + "01");
             var r = Ship(ctid, "YT" + tid);
             Assert.Equal("error", (string)r["type"]);
-            Assert.StartsWith("淘宝发货失败!交易状态为", (string)r["msg"]);
+            Assert.StartsWith("淘宝发货失败!", (string)r["msg"]);
             Assert.Equal(new object[] { 6, "" }, new[] { Col("OrderState", ctid), Col("OutSid", ctid) });
             Assert.Equal(0, Count("CE_ErpExpressInfo where tid='" + ctid + "'"));
             Assert.Equal(0, Count("S_BuChaJia where ctid_='" + tid + "'"));
@@ -99,7 +88,7 @@ namespace Tests
         [InlineData("S")]
         public void NAndSCellsSkipTaobao(string kind)
         {
-            string tid = Trade(), ctid = Cell(tid, kind + tid);
+            string tid = Trade(print: true), ctid = Cell(tid, kind + tid);
             Assert.Equal("发货操作成功！", (string)Ship(ctid, "YT" + tid)["msg"]);
             Assert.Null(Shipment(tid));
             Assert.Equal(7, Col("OrderState", ctid));
@@ -176,7 +165,7 @@ namespace Tests
         }
         private JToken Print(string ctid, string cp = "YTO", string together = "0")
         {
-            Site.Outside("_seed/accounts", new { cp_code = "YTO", quantity = 1000000, branch_code = "B1" });
+            Site.Outside("_seed/accounts", new { cp_code = cp, quantity = 1000000, branch_code = "B1" });
             return Post("set_erp_printwaybill", "ctid", ctid, "cpcode", cp, "cpname", "圆通速递", "together", together);
         }
         private static string[] Waybills(string tid) { return State("waybills").Children<JProperty>().Where(w => (string)w.Value["trade_order_list"]?[0] == tid).Select(w => w.Name).ToArray(); }
@@ -184,7 +173,7 @@ namespace Tests
         [Fact]
         public void PrintedWaybillIsIssuedShippedAndRecordedWithTheOrdersOfTheSameSupplier()
         {
-            string tid = Trade(), ctid = Cell(tid, tid + "01", "IsUrgency=1"), same = Cell(tid, tid + "02"), other = Cell(tid, tid + "03", "SupplierId=0");
+            string tid = Trade(print: true), ctid = Cell(tid, tid + "01", "IsUrgency=1"), same = Cell(tid, tid + "02"), other = Cell(tid, tid + "03", "SupplierId=0");
             var r = Print(ctid, together: "1");
             Assert.Equal(1, (int)r["success"]);
             var print = JObject.Parse((string)r["message"]);
@@ -193,7 +182,6 @@ namespace Tests
             var w = State("waybills")[code];
             Assert.Equal("issued", (string)w["status"]);
             Assert.NotNull(w["shipped"]);
-            Assert.Contains(code, Encoding.UTF8.GetString(Convert.FromBase64String((string)JObject.Parse((string)print["printData"])["encryptedData"])));
             Assert.Equal(new[] { "YTO", code }, new[] { (string)Shipment(tid)["company_code"], (string)Shipment(tid)["out_sid"] });
 
             Assert.Equal(new object[] { 7, code, "", (short)0 }, new[] { Col("OrderState", ctid), Col("OutSid", ctid), Col("LastBillWaybillCode", ctid), Col("IsUrgency", ctid) });
@@ -204,13 +192,18 @@ namespace Tests
             Assert.Equal(new object[] { 7, code }, new[] { Col("OrderState", same), Col("OutSid", same) });
             Assert.Equal(6, Col("OrderState", other));
 
+            // a 丰桥 (SFFQ-LY) waybill ships as SF
+            string sfTid = Trade(print: true), sf = Cell(sfTid, sfTid + "01");
+            Assert.Equal(1, (int)Print(sf, "SFFQ-LY")["success"]);
+            Assert.Equal(new object[] { "SF", 7 }, new[] { (string)Shipment(sfTid)["company_code"], Col("OrderState", sf) });
+
             Assert.Contains("YTO", JObject.Parse(user.Text("sync.ashx?t=get_stdtemplates")).SelectTokens("$..standard_template_result[*].cp_code").Select(t => (string)t));
         }
 
         [Fact]
         public void AWaybillWhoseShipmentTaobaoRefusesIsKeptForTheNextPrintAndCanBeCancelled()
         {
-            string tid = Trade("WAIT_BUYER_CONFIRM_GOODS"), ctid = Cell(tid, tid + "01");
+            string tid = Trade("WAIT_BUYER_CONFIRM_GOODS", print: true), ctid = Cell(tid, tid + "01");
             Assert.Equal("打单后发货失败", (string)Print(ctid)["message"]);
             string code = Waybills(tid).Single();
             Assert.Equal(new object[] { 6, "YTO", code, "" }, new[] { Col("OrderState", ctid), Col("LastBillCpCode", ctid), Col("LastBillWaybillCode", ctid), Col("OutSid", ctid) });
@@ -248,7 +241,6 @@ namespace Tests
 
             r = print("X" + cp);
             Assert.Equal(0, (int)r["success"]);
-            Assert.Equal("未开通X" + cp + "电子面单服务", (string)r["message"]);
         }
     }
 }

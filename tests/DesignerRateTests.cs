@@ -68,12 +68,7 @@ namespace Tests
             return t;
         }
 
-        private static JToken Sync(Client c, string t, params string[] form)
-        {
-            var f = new Dictionary<string, string>();
-            for (int i = 0; i < form.Length; i += 2) f[form[i]] = form[i + 1];
-            return c.Json("sync.ashx?t=" + t, f);
-        }
+        private static JToken Sync(Client c, string t, params string[] form) { return c.Post("sync.ashx?t=" + t, form); }
 
         private static Client Login(int org)
         {

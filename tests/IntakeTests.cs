@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using SiteCore;
 using Xunit;
+using static Tests.Site;
 
 namespace Tests
 {
@@ -43,8 +43,6 @@ namespace Tests
                 }
             }
         }
-
-        private static long Count(string sql) { return Convert.ToInt64(Site.Scalar("select count(*) from " + sql)); }
 
         private static int Id(string table, string where) { return Convert.ToInt32(Site.Scalar("select ID from " + table + " where " + where)); }
 
@@ -86,13 +84,6 @@ namespace Tests
         private static JArray Calls(string path, string contains)
         {
             return new JArray(Site.Outside("_calls").Where(c => (string)c["path"] == path && ((string)c["body"]).Contains(contains)));
-        }
-
-        /// <summary>The shops' session keys read afresh (they are cached in Redis and in memory).</summary>
-        private void TaobaoShop()
-        {
-            typeof(taobaoHelper).GetField("_shopKeyDics", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            Site.Redis.KeyDelete("erp_shpkey");
         }
 
         /// <summary>A trade with one order line and its cell (ctid = tid), as the intake leaves it.</summary>
@@ -141,7 +132,7 @@ namespace Tests
         [Fact]
         public void RefundsOfYesterdayAreFetchedForEachShop()
         {
-            TaobaoShop();
+            ReloadShopKeys();
             string day = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd ");
             Seed("refunds", new[] {
                 new { refund_id = "R1" + u, tid = "T" + u, oid = "O" + u, seller_nick = shop, buyer_nick = "买家", status = "SUCCESS", refund_fee = "12.50", payment = "50.00",
@@ -160,7 +151,7 @@ namespace Tests
         [Fact]
         public void BuyerPayFetchesTheTradeAndReplaysItsHeldRefund()
         {
-            TaobaoShop();
+            ReloadShopKeys();
             string tid = "P" + u, tid2 = "Q" + u;
             var order = new { oid = "O" + tid, num = 1, price = "50.00", payment = "50.00", title = "名片", sku_id = "s1", sku_properties_name = "颜色:现货", status = "WAIT_SELLER_SEND_GOODS", refund_status = "WAIT_SELLER_AGREE" };
             Seed("trades", new[] {

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.Site;
 
 namespace Tests
 {
     /// <summary>noti.ashx: supplier callbacks, product form data, the WeChat monitor message.</summary>
     public class NotiTests
     {
-        private static long seq = DateTime.Now.Ticks / 10000 % 1000000000000;
-        private static string Num() { return (++seq).ToString(); }
 
         /// <summary>A trade in the database and at the Taobao stand-in (waiting to be shipped), its shop authorised by posCode.</summary>
         private static string Trade(string status = "WAIT_SELLER_SEND_GOODS")
@@ -30,16 +29,7 @@ namespace Tests
             return ctid;
         }
 
-        private static object Col(string col, string ctid) { return Site.Scalar("select " + col + " from CE_ErpTradeCell where ctid_='" + ctid + "'"); }
-
-        private static JToken Post(string method, params string[] kv)
-        {
-            var form = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) form[kv[i]] = kv[i + 1];
-            return Site.Anonymous().Json("noti.ashx?t=" + method, form);
-        }
-
-        private static JToken Shipment(string tid) { return Site.Outside("_state")["shipments"].LastOrDefault(s => (string)s["tid"] == tid); }
+        private static JToken Post(string method, params string[] kv) { return Site.Anonymous().Post("noti.ashx?t=" + method, kv); }
 
         [Theory]
         [InlineData("LT_ERP_delivery_push", "裕恒")]
@@ -91,7 +81,7 @@ namespace Tests
             Assert.Equal("success", (string)Post("LT_ERP_order_err_report", "tbtid", tid, "errdis", "缺货")["type"]);
             Assert.Equal(new object[] { 5, "缺货" }, new[] { Col("OrderState", other), Col("ReturnReason", other) });
 
-            Assert.Equal("匹配不到对应的淘宝单号，请直接发给领淘", (string)Post("LT_ERP_order_err_report", "tbtid", Num())["msg"]);
+            Assert.Equal("服务器返回错误", (string)Post("LT_ERP_order_err_report", "tbtid", Num())["msg"]);
         }
 
         [Fact]

@@ -33,12 +33,7 @@ namespace Tests
 
         private static Client As(string post, string set = null, int org = 0) { int id; return As(post, out id, set, org); }
 
-        private static JToken Call(Client c, string t, params string[] form)
-        {
-            var f = new Dictionary<string, string>();
-            for (int i = 0; i < form.Length; i += 2) f[form[i]] = form[i + 1];
-            return c.Json("sync.ashx?t=" + t, f);
-        }
+        private static JToken Call(Client c, string t, params string[] form) { return c.Post("sync.ashx?t=" + t, form); }
 
         /// <summary>The list answered exactly these cells, with their number as total.</summary>
         private static void Rows(JToken list, params string[] ctids)
@@ -131,9 +126,10 @@ namespace Tests
             Rows(Call(admin, "get_erp_jdderiving", "shopname", shop), jd);
             Rows(Call(admin, "get_erp_demoorderlist", "shopname", shop), sample);
 
-            Site.Exec("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id) values('" + shop + "','k" + shop + "','1')");
-            Site.Outside("_seed/shops", "{nick:'" + shop + "',session:'k" + shop + "'}");
-            Site.Outside("_seed/trades", "{tid:'" + tb + "',seller_nick:'" + shop + "',seller_memo:'原备注'}");
+            // the memo goes to Taobao with the key of the trade's shop, one the site read at start
+            Site.Exec("update CE_ErpTrade set seller_nick='" + Site.Shop + "' where tid='" + tb + "'");
+            Site.Outside("_seed/shops", new { nick = Site.Shop, session = Site.ShopSession });
+            Site.Outside("_seed/trades", new { tid = tb, seller_nick = Site.Shop, seller_memo = "原备注" });
             Assert.Equal("success", (string)Call(admin, "save_erp_checkmemo", "ctid", tb, "CheckMemo", "查过")["type"]);
             Assert.Equal("查过", Q("select CheckMemo from CE_ErpTradeCell where ctid_='" + tb + "'"));
             Assert.Equal("原备注-查过", (string)Site.Outside("_state")["trades"][tb]["seller_memo"]);
@@ -165,10 +161,10 @@ namespace Tests
             Rows(Call(admin, "get_erp_financeallplacelist", "shopname", shop, "supplier", Q("select ComName from CE_ErpSupplier where ID=" + s2)), placed);
 
             Site.Exec(string.Format("insert into CE_ErpExpressInfo(tid,out_sid,importUserId,import_time,printUser) values('{0}','YT{0}',{2},now(),'打单员'),('{1}','YT{1}',0,now(),'')", placed, shipped, me));
-            var express = admin.Json("sync.ashx?t=get_erp_expresslist", new Dictionary<string, string> { { "tid", shop } });
+            var express = admin.Post("sync.ashx?t=get_erp_expresslist", "tid", shop);
             Assert.Equal(new[] { placed, shipped }, express["rows"].Select(r => (string)r["tid"]).OrderBy(x => x));
             Assert.Equal(2, (int)express["total"]);
-            var imported = admin.Json("sync.ashx?t=get_erp_expresslist&ltype=1", new Dictionary<string, string> { { "tid", shop }, { "printman", "打单" } });
+            var imported = admin.Post("sync.ashx?t=get_erp_expresslist&ltype=1", "tid", shop, "printman", "打单");
             Assert.Equal(placed, (string)imported["rows"].Single()["tid"]);
             Assert.Equal(Q("select Name from CE_ErpUser where ID=" + me), (string)imported["rows"][0]["ImportUserName"]);
         }
@@ -195,7 +191,7 @@ namespace Tests
             Rows(Call(admin, "get_erp_disagreeftersalelist", "shopname", shop), disagreed);
             Rows(Call(admin, "get_erp_aftersaleverifylist", "shopname", shop), verifying);
             Rows(Call(admin, "get_erp_finishaftersalelist", "shopname", shop), finished);
-            Rows(admin.Json("sync.ashx?t=get_erp_aftersalelist&st=5", new Dictionary<string, string> { { "shopname", shop } }), handled, waiting, handling, disagreed, verifying, finished);
+            Rows(admin.Post("sync.ashx?t=get_erp_aftersalelist&st=5", "shopname", shop), handled, waiting, handling, disagreed, verifying, finished);
         }
 
         [Fact]
@@ -279,7 +275,7 @@ namespace Tests
             string byDesign = Cell(shop, 2, "AfterSaleState=1, ShopId=" + shopId + ", AfterSaleResponsible='设计', BackNum=2, DesignUserId=" + designer);
             string otherShop = Cell(shop, 3, "AfterSaleState=2");
 
-            Func<Client, string, JToken> list = (c, searchType) => c.Json("sync.ashx?t=get_erp_aftersalelist&st=5", new Dictionary<string, string> { { "shopname", shop }, { "searchType", searchType } });
+            Func<Client, string, JToken> list = (c, searchType) => c.Post("sync.ashx?t=get_erp_aftersalelist&st=5", "shopname", shop, "searchType", searchType);
             Rows(list(admin, ""), byService, byDesign, otherShop);
             Rows(list(admin, "moreBack"), byDesign);
             Rows(list(afterSale, ""), byService, byDesign);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -27,6 +28,32 @@ namespace Tests
         private static readonly HttpClient outside = new HttpClient { BaseAddress = new Uri(OutsideUrl) };
 
         public static IDatabase Redis { get { return redis.Value.GetDatabase(); } }
+
+        /// <summary>The authorised shop of tests/shops.sql, in place before the site starts: the site reads the shop keys once.</summary>
+        public const string Shop = "测试店", ShopSession = "sess-test";
+
+        /// <summary>This process's cache of shop keys emptied, and Redis erp_shpkey: its next use reads the shops table.</summary>
+        public static void ReloadShopKeys()
+        {
+            Redis.KeyDelete("erp_shpkey");
+            typeof(SiteCore.taobaoHelper).GetField("_shopKeyDics", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
+        private static long seq = DateTime.Now.Ticks / 10000 % 1000000000000;
+
+        /// <summary>A number not used before (trade and order numbers).</summary>
+        public static string Num() { return (++seq).ToString(); }
+
+        public static JToken State(string kind) { return Outside("_state")[kind]; }
+
+        /// <summary>The last shipment of the trade at the Taobao stand-in.</summary>
+        public static JToken Shipment(string tid) { return State("shipments").LastOrDefault(s => (string)s["tid"] == tid); }
+
+        /// <summary>A column of the order cell.</summary>
+        public static object Col(string col, string ctid) { return Scalar("select " + col + " from CE_ErpTradeCell where ctid_='" + ctid + "'"); }
+
+        /// <summary>The number of rows of "table where …".</summary>
+        public static long Count(string from) { return Convert.ToInt64(Scalar("select count(*) from " + from)); }
 
         /// <summary>The outside stand-in: GET path, or POST body (JSON text or an object) to it.</summary>
         public static JToken Outside(string path, object body = null)
@@ -110,6 +137,14 @@ namespace Tests
         public JToken Json(string path, IDictionary<string, string> form = null)
         {
             return JToken.Parse(Text(path, form));
+        }
+
+        /// <summary>POST of the form kv (name, value, name, value, …), answered in JSON.</summary>
+        public JToken Post(string path, params string[] kv)
+        {
+            var form = new Dictionary<string, string>();
+            for (int i = 0; i < kv.Length; i += 2) form[kv[i]] = kv[i + 1];
+            return Json(path, form);
         }
     }
 }

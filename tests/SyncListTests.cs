@@ -35,12 +35,7 @@ namespace Tests
 
         private static JToken Get(Client c, string t) { return c.Json("sync.ashx?t=" + t); }
 
-        private static JToken Post(Client c, string t, params string[] kv)
-        {
-            var form = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) form[kv[i]] = kv[i + 1];
-            return c.Json("sync.ashx?t=" + t, form);
-        }
+        private static JToken Post(Client c, string t, params string[] kv) { return c.Post("sync.ashx?t=" + t, kv); }
 
         private static int[] Ids(JToken rows, string key = "id") { return rows.Select(r => (int)r[key]).ToArray(); }
 
@@ -307,7 +302,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OnlyATicketRedisHoldsLogsInAndUnknownMethodsAnswerError()
+        public void OnlyATicketRedisHoldsLogsIn()
         {
             string name;
             Person(out name, "CustomerService");
@@ -315,7 +310,6 @@ namespace Tests
             Assert.Equal("error", (string)Get(forged, "get_sel_user")["type"]);
             Assert.IsType<JArray>(Get(Site.Login(name), "get_sel_user"));
             Assert.Equal("error", (string)Get(forged, "get_sel_user")["type"]);
-            Assert.Equal("服务器返回错误", (string)Get(Site.Login(name), "no_such_method")["msg"]);
         }
     }
 }

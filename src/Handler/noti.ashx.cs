@@ -194,7 +194,7 @@ namespace SiteCore.Handler
                     sbCommon.AppendFormat("select * from CE_ErpTradeCell where tid='{0}' and orderstate=6 and SupplierId=8",
                         tbTid.Replace("'", "''"));
                     DataTable dtCommon = DbHelper.DbConn.ExecuteDataset(sbCommon.ToString()).Tables[0];
-                    if (dtCommon.Rows.Count != 1) {
+                    if (dtCommon.Rows.Count > 1) {
                         returnErrorMsg("匹配不到对应的淘宝单号，请直接发给领淘");
                     }else { 
                         //修改

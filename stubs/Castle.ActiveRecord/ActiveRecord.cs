@@ -44,13 +44,6 @@ namespace Castle.ActiveRecord
         public virtual void Save() { Execute(s => s.SaveOrUpdate(this)); }
         public virtual void Delete() { Execute(s => s.Delete(this)); }
 
-        public static T Find(object id)
-        {
-            var found = TryFind(id);
-            if (found == null) throw new ObjectNotFoundException(id, typeof(T));
-            return found;
-        }
-
         public static T TryFind(object id)
         {
             using (var session = Open())
@@ -64,11 +57,6 @@ namespace Castle.ActiveRecord
         public static T[] FindAll(params ICriterion[] criteria)
         {
             return Query(0, criteria);
-        }
-
-        public static T[] FindAllByProperty(string property, object value)
-        {
-            return Query(0, value == null ? Restrictions.IsNull(property) : Restrictions.Eq(property, value));
         }
 
         public static T FindFirst(params ICriterion[] criteria)

@@ -24,7 +24,7 @@ namespace OutsideStandIn
     static class Program
     {
         static JObject S;            // all state (GET /_state)
-        static JArray Calls;         // every request received (GET /_calls)
+        static JArray Calls = new JArray(); // every request received (GET /_calls)
         static JObject Call;         // the call being handled
         static int Seq;
         static readonly Dictionary<string, string> SeedKeys = new Dictionary<string, string> {
@@ -56,13 +56,12 @@ namespace OutsideStandIn
             { "/api/form/spu/data", r => Form(r, "spu", "ShortText1728890649488", "shopId") },
             { "/_calls", r => Calls },
             { "/_state", r => S },
-            { "/_reset", r => { Reset(); return new JObject { ["ok"] = true }; } },
         };
 
         static void Main(string[] args)
         {
             string port = args.Length > 0 ? args[0] : "8090";
-            Reset();
+            S = (JObject)J(InitialState);
             HttpListener l = new HttpListener();
             l.Prefixes.Add("http://127.0.0.1:" + port + "/");
             l.Start();
@@ -73,13 +72,6 @@ namespace OutsideStandIn
                 try { Handle(c); }
                 catch (Exception ex) { Console.Error.WriteLine(ex.Message); }
             }
-        }
-
-        static void Reset()
-        {
-            S = (JObject)J(InitialState);
-            Calls = new JArray();
-            Seq = 0;
         }
 
         static void Handle(HttpListenerContext c)
@@ -144,7 +136,6 @@ namespace OutsideStandIn
         static object Seed(string kind, string body)
         {
             JToken data = J(body);
-            if (kind == "config") { O("config").Merge(data); return O("config"); }
             string key;
             if (!SeedKeys.TryGetValue(kind, out key)) return null;
             foreach (JObject item in List(data))
