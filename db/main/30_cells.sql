@@ -12,7 +12,6 @@ create table ce_erptradecell2 (
   ReturnReason varchar(2000) default '',
   IsReturn int not null default 0
 );
-create index ix_ce_erptradecell2_ctid on ce_erptradecell2 (ctid_);
 
 -- who answers for an after-sale: a user (with their org), a supplier (IsSup) or a carrier (IsFlow), and their verdict
 create table CE_ErpTradeResponsible (
@@ -27,7 +26,6 @@ create table CE_ErpTradeResponsible (
   IsTem int not null default 0,
   createdTime timestamp default now()
 );
-create index ix_CE_ErpTradeResponsible_ctid on CE_ErpTradeResponsible (ctid_);
 
 -- "a.col, ..." for the columns of a table or view but the skipped ones
 create function cells_cols(rel regclass, a text, skip text[] default '{}') returns text language sql stable as $$

@@ -7,8 +7,8 @@ using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn
 {
-    /// <summary>Token tree rewriter: TOP, [names], dbo., table hints, datediff/dateadd units, CONVERT, CAST types,
-    /// isnull, @@IDENTITY, ORDER BY null order, IF/BEGIN/END batches, the column ctid (ctid_ in the schema). String literals are never touched.</summary>
+    /// <summary>Token tree rewriter: TOP, [names], dbo., table hints, datediff units, CONVERT, CAST types,
+    /// isnull, ORDER BY null order, IF/BEGIN/END batches, the column ctid (ctid_ in the schema). String literals are never touched.</summary>
     public static class TSql
     {
         sealed class N
@@ -116,7 +116,6 @@ namespace SqlServerStandIn
                 N n = l[i], nx = At(l, Next(l, i));
                 string lw = n.K == 'w' || n.K == 'p' ? n.T.ToLowerInvariant() : "";
                 if (lw == "dbo" && O(At(l, i + 1), ".")) { l.RemoveRange(i, 2); i--; continue; }
-                if (lw == "@@identity") { n.K = 'x'; n.T = "lastval()"; continue; }
                 if (lw == "ctid" && n.K == 'w' && (nx == null || nx.K != '(')) { n.T = "ctid_"; continue; } // ctid is a system column in PostgreSQL
                 if (lw == "with" && nx != null && nx.K == '(' && nx.Kids.All(k => k.K == ' ' || O(k, ",") || (k.K == 'w' && Hints.Contains(k.T))))
                 { l.RemoveRange(i, Next(l, i) + 1 - i); l.Insert(i, new N(' ', " ")); continue; }
@@ -125,17 +124,15 @@ namespace SqlServerStandIn
                 if (n.K != 'w' || nx == null || nx.K != '(') continue;
                 var args = Args(nx.Kids);
                 if (lw == "isnull") n.T = "coalesce";
-                else if (lw == "scope_identity") n.T = "lastval";
-                else if ((lw == "datediff" || lw == "dateadd") && args.Count == 3 && args[0].Count(k => k.K != ' ') == 1 && args[0].First(k => k.K != ' ').K == 'w')
+                else if (lw == "datediff" && args.Count == 3 && args[0].Count(k => k.K != ' ') == 1 && args[0].First(k => k.K != ' ').K == 'w')
                 {
                     var u = args[0].First(k => k.K != ' ');
                     u.K = 's'; u.T = "'" + u.T.ToLowerInvariant() + "'";
                 }
-                else if (lw == "convert" && args.Count >= 2)
+                else if (lw == "convert" && args.Count == 2)
                 {
                     n.T = "cast";
                     string x = Text(args[1]);
-                    if (args.Count > 2) x = "sqlsrv_style(" + x + ", " + Text(args[2]) + ")";
                     nx.Kids = new List<N> { new N('x', x + " as " + SqlType(Text(args[0]))) };
                 }
                 else if (lw == "cast")

@@ -25,7 +25,6 @@ set client_min_messages = warning;
 -- Functions
 create or replace function getdate() returns timestamp language sql stable as $$ select statement_timestamp()::timestamp $$;
 create or replace function isnull(anycompatible, anycompatible) returns anycompatible language sql immutable as $$ select coalesce($1, $2) $$;
-create or replace function len(text) returns integer language sql immutable as $$ select length(rtrim($1)) $$;
 create or replace function charindex(text, text, integer default 1) returns integer language sql immutable as
 $$ select case when $3 <= 1 then strpos($2, $1) else coalesce(nullif(strpos(substr($2, $3), $1), 0) + $3 - 1, 0) end $$;
 create or replace function newid() returns uuid language sql volatile as $$ select gen_random_uuid() $$;
@@ -33,51 +32,11 @@ create or replace function newid() returns uuid language sql volatile as $$ sele
 -- datediff counts the unit boundaries crossed between a and b, as SQL Server does.
 create or replace function datediff(unit text, a timestamp, b timestamp) returns integer language sql immutable as $$
 select (case lower(unit)
-  when 'year' then extract(year from b) - extract(year from a)
-  when 'yy' then extract(year from b) - extract(year from a)
-  when 'yyyy' then extract(year from b) - extract(year from a)
-  when 'quarter' then (extract(year from b) * 4 + extract(quarter from b)) - (extract(year from a) * 4 + extract(quarter from a))
-  when 'qq' then (extract(year from b) * 4 + extract(quarter from b)) - (extract(year from a) * 4 + extract(quarter from a))
-  when 'q' then (extract(year from b) * 4 + extract(quarter from b)) - (extract(year from a) * 4 + extract(quarter from a))
-  when 'month' then (extract(year from b) * 12 + extract(month from b)) - (extract(year from a) * 12 + extract(month from a))
-  when 'mm' then (extract(year from b) * 12 + extract(month from b)) - (extract(year from a) * 12 + extract(month from a))
   when 'm' then (extract(year from b) * 12 + extract(month from b)) - (extract(year from a) * 12 + extract(month from a))
-  when 'week' then ((b::date - extract(dow from b)::int) - (a::date - extract(dow from a)::int)) / 7
-  when 'wk' then ((b::date - extract(dow from b)::int) - (a::date - extract(dow from a)::int)) / 7
-  when 'ww' then ((b::date - extract(dow from b)::int) - (a::date - extract(dow from a)::int)) / 7
-  when 'hour' then extract(epoch from date_trunc('hour', b) - date_trunc('hour', a)) / 3600
-  when 'hh' then extract(epoch from date_trunc('hour', b) - date_trunc('hour', a)) / 3600
   when 'minute' then extract(epoch from date_trunc('minute', b) - date_trunc('minute', a)) / 60
-  when 'mi' then extract(epoch from date_trunc('minute', b) - date_trunc('minute', a)) / 60
-  when 'n' then extract(epoch from date_trunc('minute', b) - date_trunc('minute', a)) / 60
-  when 'second' then extract(epoch from date_trunc('second', b) - date_trunc('second', a))
-  when 'ss' then extract(epoch from date_trunc('second', b) - date_trunc('second', a))
   when 's' then extract(epoch from date_trunc('second', b) - date_trunc('second', a))
-  when 'millisecond' then extract(epoch from date_trunc('milliseconds', b) - date_trunc('milliseconds', a)) * 1000
-  when 'ms' then extract(epoch from date_trunc('milliseconds', b) - date_trunc('milliseconds', a)) * 1000
-  else b::date - a::date -- day, dd, d, dayofyear, dy, y
+  else b::date - a::date -- d, day
 end)::integer $$;
-
-create or replace function dateadd(unit text, n double precision, d timestamp) returns timestamp language sql immutable as $$
-select d + trunc(n) * (case lower(unit)
-  when 'year' then interval '1 year' when 'yy' then interval '1 year' when 'yyyy' then interval '1 year'
-  when 'quarter' then interval '3 months' when 'qq' then interval '3 months' when 'q' then interval '3 months'
-  when 'month' then interval '1 month' when 'mm' then interval '1 month' when 'm' then interval '1 month'
-  when 'week' then interval '7 days' when 'wk' then interval '7 days' when 'ww' then interval '7 days'
-  when 'hour' then interval '1 hour' when 'hh' then interval '1 hour'
-  when 'minute' then interval '1 minute' when 'mi' then interval '1 minute' when 'n' then interval '1 minute'
-  when 'second' then interval '1 second' when 'ss' then interval '1 second' when 's' then interval '1 second'
-  when 'millisecond' then interval '1 millisecond' when 'ms' then interval '1 millisecond'
-  else interval '1 day' end) $$;
-
--- CONVERT(type, date, style): the provider turns it into CAST(sqlsrv_style(date, style) AS type).
-create or replace function sqlsrv_style(d timestamp, style integer) returns text language sql immutable as $$
-select to_char(d, case style
-  when 120 then 'YYYY-MM-DD HH24:MI:SS' when 20 then 'YYYY-MM-DD HH24:MI:SS'
-  when 121 then 'YYYY-MM-DD HH24:MI:SS.MS' when 21 then 'YYYY-MM-DD HH24:MI:SS.MS' when 126 then 'YYYY-MM-DD"T"HH24:MI:SS.MS'
-  when 23 then 'YYYY-MM-DD' when 112 then 'YYYYMMDD' when 111 then 'YYYY/MM/DD' when 102 then 'YYYY.MM.DD'
-  when 101 then 'MM/DD/YYYY' when 108 then 'HH24:MI:SS' when 8 then 'HH24:MI:SS' when 114 then 'HH24:MI:SS:MS'
-  else 'Mon DD YYYY HH12:MIAM' end) $$;
 
 -- String + string concatenates (NULL if either side is NULL, as in SQL Server).
 create or replace function sqlsrv_concat(text, text) returns text language sql immutable as $$ select $1 || $2 $$;
@@ -107,15 +66,3 @@ end $$;
 
 -- Case map for result column names (filled by names.py from the schema).
 create table if not exists stand_in_names (lname text primary key, name text not null);
-
--- sp_PageView: one page (pageindex from 1) of "select fields from tablename where where order by orderby";
--- return_value = the number of rows that match where. The provider rewrites the T-SQL in the text parameters.
-create or replace function sp_pageview(tablename text, fields text, orderby text, "where" text, pagesize integer, pageindex integer,
-    out return_value integer, out rs refcursor) language plpgsql as $$
-declare w text := case when coalesce(btrim("where"), '') = '' then '' else ' where ' || "where" end;
-begin
-  execute 'select count(*) from ' || tablename || w into return_value;
-  open rs for execute 'select ' || coalesce(nullif(btrim(fields), ''), '*') || ' from ' || tablename || w
-    || coalesce(' order by ' || nullif(btrim(orderby), ''), '')
-    || coalesce(' limit ' || pagesize || ' offset ' || greatest(coalesce(pageindex, 1) - 1, 0) * pagesize, '');
-end $$;

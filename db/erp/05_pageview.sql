@@ -1,0 +1,1 @@
+../main/05_pageview.sql
