@@ -23,7 +23,7 @@ namespace OutsideStandIn
 
     static class Program
     {
-        static JObject S;            // all state (GET /_state)
+        static JObject S = (JObject)J(InitialState); // all state (GET /_state)
         static JArray Calls = new JArray(); // every request received (GET /_calls)
         static JObject Call;         // the call being handled
         static int Seq;
@@ -61,7 +61,6 @@ namespace OutsideStandIn
         static void Main(string[] args)
         {
             string port = args.Length > 0 ? args[0] : "8090";
-            S = (JObject)J(InitialState);
             HttpListener l = new HttpListener();
             l.Prefixes.Add("http://127.0.0.1:" + port + "/");
             l.Start();
