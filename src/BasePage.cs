@@ -522,7 +522,7 @@ namespace SiteCore
 
         public string GetSiteImgString(object imgUrl, object title)
         {
-            string imgCode = "<img alt=\"{1}\" title\"{1}\" class=\"g_img\" align=\"absmiddle\"  src=\"{0}\" />";
+            string imgCode = "<img alt=\"{1}\" title=\"{1}\" class=\"g_img\" align=\"absmiddle\"  src=\"{0}\" />";
             string cimg = "";
             if (imgUrl.ToString() != "")
                 cimg = "Documents/" + imgUrl;
@@ -563,7 +563,7 @@ namespace SiteCore
                 return defaultTxt;
             }
             else
-                return "<span style=\"color:green\">" + GetFormatDate(sDate) + "<span> 至 " + "<span style=\"color:blue\">" + this.GetFormatDate(eDate) + "</span>";
+                return "<span style=\"color:green\">" + GetFormatDate(sDate) + "</span> 至 " + "<span style=\"color:blue\">" + this.GetFormatDate(eDate) + "</span>";
         }
 
         public string GetFormatDateTime(object date)
@@ -940,7 +940,7 @@ namespace SiteCore
 
         public void ShowMsg(string title, string msg, string func)
         {
-            this.Page.ClientScript.RegisterStartupScript(this.GetType(), title, "<script>alert('" + msg + "');" + func + "</script>");
+            this.Page.ClientScript.RegisterStartupScript(this.GetType(), title, "<script>alert('" + HttpUtility.JavaScriptStringEncode(msg) + "');" + func + "</script>");
         }
 
         //在右上角显示一个消息，具有动画显示效果

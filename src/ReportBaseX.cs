@@ -81,28 +81,28 @@ namespace SiteCore
 
         public void setVSumCell(int rIdx, int cIdx, int s, int e)
         {
-            string ch = Convert.ToChar(cIdx + AIdx).ToString();
+            string ch = getExcelChar(cIdx);
             if (iSheet.GetRow(rIdx).GetCell(cIdx) == null) iSheet.GetRow(rIdx).CreateCell(cIdx);
             setFormulaCell(rIdx, cIdx, string.Format("SUM({0}{1}:{0}{2})", ch, s, e));
         }
 
         public void setHSumCell(int rIdx, int cIdx, int s, int e)
         {
-            string sh = Convert.ToChar((s - 1) + AIdx).ToString();
-            string eh = Convert.ToChar((e - 1) + AIdx).ToString();
+            string sh = getExcelChar(s - 1);
+            string eh = getExcelChar(e - 1);
             setFormulaCell(rIdx, cIdx, string.Format("SUM({0}{1}:{2}{1})", sh, rIdx + 1, eh));
         }
 
         public void setVMultCell(int rIdx, int cIdx, int s, int e)
         {
-            string ch = Convert.ToChar(cIdx + AIdx).ToString();
+            string ch = getExcelChar(cIdx);
             setFormulaCell(rIdx, cIdx, string.Format("{0}{1}*{0}{2}", ch, s, e));
         }
 
         public void setHMultCell(int rIdx, int cIdx, int s, int e)
         {
-            string sh = Convert.ToChar((s - 1) + AIdx).ToString();
-            string eh = Convert.ToChar((e - 1) + AIdx).ToString();
+            string sh = getExcelChar(s - 1);
+            string eh = getExcelChar(e - 1);
             setFormulaCell(rIdx, cIdx, string.Format("{0}{1}*{2}{1}", sh, rIdx + 1, eh));
         }
 
@@ -246,7 +246,7 @@ namespace SiteCore
                 }
             }
             ICell dCell = null;
-            IRow newDestinationRow = sheet.GetRow(rowIdx);
+            IRow newDestinationRow = sheet.CreateRow(rowIdx);
             for (int j = sourceRow.FirstCellNum; j < sourceRow.LastCellNum; j++)
             {
                 dCell = sourceRow.GetCell(j);
@@ -318,7 +318,10 @@ namespace SiteCore
                     toCell = toRow.CreateCell(toColIndex);
                 if (onlyData)
                 {
-                    toCell.SetCellValue(fromCell.StringCellValue);
+                    if (fromCell.CellType == CellType.Numeric || fromCell.CellType == CellType.Formula && fromCell.CachedFormulaResultType == CellType.Numeric)
+                        toCell.SetCellValue(fromCell.NumericCellValue);
+                    else
+                        toCell.SetCellValue(fromCell.StringCellValue);
                 }
                 else
                 {

@@ -223,7 +223,7 @@ namespace SiteCore
         {
             get
             {
-                if (_taskType == null)
+                if (_taskType == null || GetCache("taskType") != _taskType)
                 {
                     if (GetCache("taskType") == null)
                     {
@@ -254,7 +254,7 @@ namespace SiteCore
         {
             get
             {
-                if (_shopType == null)
+                if (_shopType == null || GetCache("shopType") != _shopType)
                 {
                     if (GetCache("shopType") == null)
                     {
@@ -285,7 +285,7 @@ namespace SiteCore
         {
             get
             {
-                if (_formTable == null)
+                if (_formTable == null || GetCache("formTable") != _formTable)
                 {
                     if (GetCache("formTable") == null)
                     {
@@ -317,7 +317,7 @@ namespace SiteCore
         {
             get
             {
-                if (_copType == null)
+                if (_copType == null || GetCache("copType") != _copType)
                 {
                     if (GetCache("copType") == null)
                     {
@@ -346,13 +346,14 @@ namespace SiteCore
         private static DataView _prizeView;
         public static DataView GetPrizeView(string item, string date)
         {
-            if (_prizeView == null)
+            string key = "PrizeView_" + item + "_" + date;
+            if (_prizeView == null || GetCache(key) != _prizeView)
             {
-                if (GetCache("PrizeView") == null)
+                if (GetCache(key) == null)
                 {
                     lock (PrizeView_Flag)
                     {
-                        if (GetCache("PrizeView") == null)
+                        if (GetCache(key) == null)
                         {
                             string str = "select * from s_prize where item=@item and datediff(d,termtime,@date)=0 ";
                             SqlParameter[] parameters = new SqlParameter[]{
@@ -360,13 +361,13 @@ namespace SiteCore
                                 new SqlParameter("@date", (object)date ?? DBNull.Value)};
                             var dt = SQLData.DbHelper.DbConn.ExecuteDataset(CommandType.Text, str, parameters).Tables[0];
                             _prizeView = new DataView(dt);
-                            WebCache.AddCacheTime("PrizeView", _prizeView, 5);
+                            WebCache.AddCacheTime(key, _prizeView, 5);
                         }
                     }
                 }
                 else
                 {
-                    _prizeView = GetCache("PrizeView") as DataView;
+                    _prizeView = GetCache(key) as DataView;
                 }
             }
             return _prizeView;
@@ -381,7 +382,7 @@ namespace SiteCore
         {
             get
             {
-                if (_goodsType == null)
+                if (_goodsType == null || GetCache("goodsType") != _goodsType)
                 {
                     if (GetCache("goodsType") == null)
                     {
@@ -442,7 +443,7 @@ namespace SiteCore
         {
             get
             {
-                if (_dicIndustryCache == null)
+                if (_dicIndustryCache == null || GetCache("dicIndustry") != _dicIndustryCache)
                 {
                     if (GetCache("dicIndustry") == null)
                     {
@@ -879,8 +880,8 @@ namespace SiteCore
 
         private static int getWeekDay(int w)
         {
-            if (w == 7) w = 1;//周日
-            else if (w == 8) w = 2;
+            if (w == 7) w = 0;//周日
+            else if (w == 8) w = 1;
             return w;
         }
 
@@ -1077,8 +1078,9 @@ namespace SiteCore
                 if (dStruct.TotalPage == 0 && dStruct.TotalCount > 0) dStruct.TotalPage = 1;
                 return dt;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                BizCom.XLog.SaveLog(0, "sp_PageView " + tableName + "|" + ex.Message);
             }
             return null;
         }
@@ -1120,8 +1122,9 @@ namespace SiteCore
                 if (dStruct.TotalPage == 0 && dStruct.TotalCount > 0) dStruct.TotalPage = 1;
                 return dt;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                BizCom.XLog.SaveLog(0, "sp_PageView " + tableName + "|" + ex.Message);
             }
             return null;
         }

@@ -69,10 +69,10 @@ namespace SiteCore
             if (cookie == null)
             {
                 cookie = new HttpCookie(ViewCookieName);
-                cookie.Expires = DateTime.Now.AddDays(1);
             }
+            cookie.Expires = DateTime.Now.AddDays(1);
 
-            if (!string.IsNullOrEmpty(cookie.Values[key]))
+            if (cookie.Values[key] != null)
             {
                 cookie.Values[key] = value;
             }
