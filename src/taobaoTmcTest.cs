@@ -6,11 +6,10 @@ namespace SiteCore
 {
     public class taobaoTmcTest
     {
-        private static bool isGet;
+        private static int isGet;
         public static void getInfo()
         {
-            if (isGet) return;
-            isGet = true;
+            if (System.Threading.Interlocked.Exchange(ref isGet, 1) == 1) return;
             try
             {
                 string sql = "select top 30 * from S_TaoBaoTmc2 order by id asc";
@@ -46,7 +45,7 @@ namespace SiteCore
             }
             finally
             {
-                isGet = false;
+                isGet = 0;
             }
         }
     }

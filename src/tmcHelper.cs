@@ -74,7 +74,7 @@ namespace SiteCore
             if (status == "TRADE_CLOSED_BY_TAOBAO")
             {
                 var sqlsb = new StringBuilder();
-                sqlsb.AppendFormat("update CE_ErpTradeCell set status='{0}' where tid='{1}';", status, SqlSafe(res["tid"]));
+                sqlsb.AppendFormat("update CE_ErpTrade set status='{0}' where tid='{1}';", status, SqlSafe(res["tid"]));
                 sqlsb.AppendFormat("update CE_ErpTradeCell set OrderState={1} where tid='{0}' ;", SqlSafe(res["tid"]), (int)OrderState.CloseOrder);
                 sqlsb.AppendFormat("update CE_ErpTradeOrder set status='{0}' where tid='{1}' and oid='{2}' ;", status, SqlSafe(res["tid"]), SqlSafe(res["oid"]));
                 CeErpTradeRefund.ExecuteNonQuery(sqlsb.ToString());
@@ -110,7 +110,7 @@ namespace SiteCore
             }
             catch (Exception ex)
             {
-
+                XLog.SaveLog(0, res + "|" + ex.Message);
             }
             if (obj == null)
             {
@@ -410,7 +410,7 @@ namespace SiteCore
                 CeErpTrade trade = null;
 
                 trade = CeErpTrade.Get(Obj.refOid);
-                Obj.sellerMemo = Obj.sellerMemo.Replace("默拍-发小礼物", "").Replace("电子稿-发小礼物", "").Replace("客户联系不上-发小礼物", "");
+                Obj.sellerMemo = GetNull_tostring(Obj.sellerMemo).Replace("默拍-发小礼物", "").Replace("电子稿-发小礼物", "").Replace("客户联系不上-发小礼物", "");
                 if (trade == null)
                 {
                     isFirst = true;
@@ -1138,7 +1138,7 @@ namespace SiteCore
                         {
                             tradeCell.pay_time = StampToDateTime(Obj.payTime);
                         }
-                        CeErpShop shopic = CeErpShop.GetShopIdByName(Obj.openSellerNick);
+                        CeErpShop shopic = CeErpShop.GetShopIdByName(trade.seller_nick);
                         int ShopId = 0;
                         if (shopic != null)
                         {
@@ -1713,7 +1713,7 @@ namespace SiteCore
                         payCount = payCount.Replace("元", "");
                     }
                     tradeCell.payment = Convert.ToDouble(payCount);
-                    hePrice -= Convert.ToDecimal(splitItems[4]);
+                    hePrice -= Convert.ToDecimal(payCount);
                 }
                 catch (Exception)
                 {
@@ -1941,7 +1941,7 @@ namespace SiteCore
                         payCount = payCount.Replace("元", "");
                     }
                     tradeCell.payment = Convert.ToDouble(payCount);
-                    hePrice -= Convert.ToDecimal(splitItems[4]);
+                    hePrice -= Convert.ToDecimal(payCount);
                 }
                 catch (Exception)
                 {
@@ -2288,7 +2288,7 @@ namespace SiteCore
                         payCount = payCount.Replace("元", "");
                     }
                     tradeCell.payment = Convert.ToDouble(payCount);
-                    hePrice -= Convert.ToDecimal(splitItems[2]);
+                    hePrice -= Convert.ToDecimal(payCount);
                 }
                 catch (Exception)
                 {
@@ -2550,13 +2550,13 @@ namespace SiteCore
                     string pZaizi_temp = "";
                     if ((tempsItems[3] == "不干胶" || tempSmallItem.IndexOf("PVC卡片") != -1 || tempSmallItem.IndexOf("pvc卡片") != -1 || tempSmallItem.IndexOf("海报") != -1) && tempSmallItem.IndexOf("礼物") == -1)
                     {
-                        pkind_temp = splitItems[2];
+                        pkind_temp = tempsItems[2];
                     }
                     else
                     {
-                        pkind_temp = splitItems[3];
+                        pkind_temp = tempsItems[3];
                     }
-                    pProduct_temp = splitItems[4];
+                    pProduct_temp = tempsItems[4];
 
                     tradeCell.ProductSize = tradeCell.ProductSize + "," + pInt_temp;
                     tradeCell.ProductCount = tradeCell.ProductCount + "," + pCount_temp;
@@ -3569,8 +3569,8 @@ namespace SiteCore
                     {
                         if (index != 0)
                         {
-                            int beforeDay = Convert.ToDateTime(returnDR["pay_time"]).Day;
-                            int nowDay = Convert.ToDateTime(dr["pay_time"]).Day;
+                            DateTime beforeDay = Convert.ToDateTime(returnDR["pay_time"]).Date;
+                            DateTime nowDay = Convert.ToDateTime(dr["pay_time"]).Date;
                             if (beforeDay == nowDay)//仍然要求买家日期要为同一天才有效
                             {
                                 returnDR = dr;
@@ -3850,7 +3850,7 @@ namespace SiteCore
                         {
                             tradeCell.pay_time = StampToDateTime(Obj.payTime);
                         }
-                        CeErpShop shopic = CeErpShop.GetShopIdByName(Obj.openSellerNick);
+                        CeErpShop shopic = CeErpShop.GetShopIdByName(trade.seller_nick);
                         int ShopId = 0;
                         if (shopic != null)
                         {
@@ -4063,7 +4063,7 @@ namespace SiteCore
             }
             catch (Exception ex)
             {
-
+                XLog.SaveLog(0, content + "|" + ex.Message);
             }
             if (obj == null)
             {
@@ -4093,7 +4093,7 @@ namespace SiteCore
             }
             catch (Exception ex)
             {
-
+                XLog.SaveLog(0, content + "|" + ex.Message);
             }
             if (obj == null)
             {

@@ -130,6 +130,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ATradeWithoutSellerMemoIsTaken()
+        {
+            string tid = "M" + u;
+            Drain("TradeBuyerPay", Msg(tid, "PAID", null));
+            Assert.Equal(new object[] { "PAID", "" }, Row("select status,seller_memo from CE_ErpTrade where tid='" + tid + "'"));
+            Assert.Equal(1, Count("CE_ErpTradeCell where tid='" + tid + "'"));
+        }
+
+        [Fact]
         public void RefundsOfYesterdayAreFetchedForEachShop()
         {
             ReloadShopKeys();
@@ -197,6 +206,29 @@ namespace Tests
         }
 
         [Fact]
+        public void BundledMemoItemsKeepTheirOwnMaterialAndCraft()
+        {
+            string tid = Trade();
+            tmcHelper.erp_TradeMemoModified(JsonConvert.SerializeObject(new { tid, buyer_nick = "买家" + u,
+                seller_memo = "90x54-500张-" + prod + "-铜版纸-覆膜-" + kf + "-合包,60x90-200张-" + prod + "-哑粉纸-UV-" + kf + "-合包" }));
+            Assert.Equal(new object[] { "90x54,60x90", "500张,200张", "铜版纸,哑粉纸", "覆膜,UV" },
+                Row("select ProductSize,ProductCount,Material,Craft from CE_ErpTradeCell where ctid_='" + tid + "'"));
+        }
+
+        [Fact]
+        public void SplitPricesWithTheCurrencySuffixAddUpToThePayment()
+        {
+            string tid = Trade();
+            tmcHelper.erp_TradeMemoModified(JsonConvert.SerializeObject(new { tid, buyer_nick = "买家" + u,
+                seller_memo = "2-logo设计-x-" + kf + "-10元,90x54-500张-" + prod + "-铜版纸-覆膜-" + kf + "-70" }));
+            Assert.Equal(new object[] { 10m, 2L, 0L }, Row("select sum(payment) filter (where ctid_='C1_" + tid + "'),count(*),count(*) filter (where OrderState=0) from CE_ErpTradeCell where tid='" + tid + "'"));
+
+            tmcHelper.erp_TradeMemoModified(JsonConvert.SerializeObject(new { tid, buyer_nick = "买家" + u,
+                seller_memo = "礼物-" + kf + "-5元,90x54-500张-" + prod + "-铜版纸-覆膜-" + kf + "-75" }));
+            Assert.Equal(new object[] { 5m, 2L, 0L }, Row("select sum(payment) filter (where ctid_='C1_" + tid + "'),count(*),count(*) filter (where OrderState=0) from CE_ErpTradeCell where tid='" + tid + "'"));
+        }
+
+        [Fact]
         public void ShippedSucceededRefundedAndClosedMessagesSetTheStates()
         {
             string tid = Trade(3), oid = "O" + tid;
@@ -211,7 +243,7 @@ namespace Tests
             Assert.Equal("TRADE_CLOSED|TRADE_CLOSED|9|1|", state());
             Assert.Equal(1, Count("CE_ErpTradeLog where ctid_='" + tid + "' and Content='客户申请退款，已确认'"));
             tmcHelper.erp_CloseTrade(JsonConvert.SerializeObject(new { status = "TRADE_CLOSED_BY_TAOBAO", tid, oid }));
-            Assert.Equal("TRADE_CLOSED|TRADE_CLOSED_BY_TAOBAO|9|1|TRADE_CLOSED_BY_TAOBAO", state());
+            Assert.Equal("TRADE_CLOSED_BY_TAOBAO|TRADE_CLOSED_BY_TAOBAO|9|1|", state());
         }
 
         [Fact]
