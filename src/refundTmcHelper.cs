@@ -240,6 +240,7 @@ namespace SiteCore
                             {
                                 refundOrder.modified = StampToDateTime(content.updateTime);
                             }
+                            refundOrder.status = content.status;
                             refundOrder.order_status = content.orderStatus;
                             refundOrder.Update();
                             //更改订单的退款标识 2018-08-21

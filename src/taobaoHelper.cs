@@ -135,7 +135,7 @@ namespace SiteCore
                             {
                               
 
-                                _shopKeyDics = new Dictionary<string, string>();
+                                Dictionary<string, string> dics = new Dictionary<string, string>();
                                 string sql = "select appsecret as skey,shopname as name from ce_erpshop where taobao_user_id<>''";
                                
                                 DataTable dt = DbHelper.DbConn.ExecuteDataset(sql).Tables[0];
@@ -143,11 +143,12 @@ namespace SiteCore
                                 {
                                     foreach (DataRow r in dt.Rows)
                                     {
-                                        _shopKeyDics.Add(r["name"].ToString(), r["skey"].ToString());
+                                        dics.Add(r["name"].ToString(), r["skey"].ToString());
                                     }
                                 }
 
-                                RedisHelper.StringSet("erp_shpkey", _shopKeyDics, TimeSpan.FromHours(10));//10小时
+                                RedisHelper.StringSet("erp_shpkey", dics, TimeSpan.FromHours(10));//10小时
+                                _shopKeyDics = dics;
                             }
                         }
                     }
@@ -294,7 +295,7 @@ namespace SiteCore
 
                     res = null;
                     if (json == "")
-                        return;
+                        continue;
 
                     try
                     {
@@ -327,7 +328,7 @@ namespace SiteCore
                     }
                     catch (Exception ex)
                     {
-
+                        BizCom.XLog.SaveLog(0, shop_name + "|refund|" + json + "|" + ex.Message);
                     }
                 }
             }
@@ -685,10 +686,10 @@ namespace SiteCore
                 decimal finalUnitPrice = (jiaoyan1 * 1.0M) / 1000000;
                 //#含税标志+价格
                 bizdata = "{\"identity\":\"" + r["BillKey"].ToString() + "\",\"order\":{\"buyername\":\""
-                + r0["title"].ToString() + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
-                + address + "\",\"account\":\"" + account + account2 + "\",\"telephone\":\"" + telephone + "\",\"orderno\":\""
+                + HttpUtility.JavaScriptStringEncode(r0["title"].ToString()) + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
+                + HttpUtility.JavaScriptStringEncode(address) + "\",\"account\":\"" + account + account2 + "\",\"telephone\":\"" + telephone + "\",\"orderno\":\""
                 + billOrderId + "\",\"invoicedate\":\""
-                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + clerkname
+                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + HttpUtility.JavaScriptStringEncode(clerkname)
                 + "\",\"saleaccount\":\"" + r["Bank"].ToString() + r["BankAcc"].ToString() + "\",\"salephone\":\""
                 + r["Phone"].ToString() + "\",\"saleaddress\":\"" + r["Address"].ToString() + "\",\"saletaxnum\":\""
                 + r["Tax"].ToString() + "\",\"kptype\":\"1\",\"message\":\"" + message + "\",\"payee\":\""
@@ -707,10 +708,10 @@ namespace SiteCore
                
                 //#含税标志+价格
                 bizdata = "{\"identity\":\"" + r["BillKey"].ToString() + "\",\"order\":{\"buyername\":\""
-                + r0["title"].ToString() + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
-                + address + "\",\"account\":\"" + account + account2 + "\",\"telephone\":\"" + telephone + "\",\"orderno\":\""
+                + HttpUtility.JavaScriptStringEncode(r0["title"].ToString()) + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
+                + HttpUtility.JavaScriptStringEncode(address) + "\",\"account\":\"" + account + account2 + "\",\"telephone\":\"" + telephone + "\",\"orderno\":\""
                 + billOrderId + "\",\"invoicedate\":\""
-                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + clerkname
+                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + HttpUtility.JavaScriptStringEncode(clerkname)
                 + "\",\"saleaccount\":\"" + r["Bank"].ToString() + r["BankAcc"].ToString() + "\",\"salephone\":\""
                 + r["Phone"].ToString() + "\",\"saleaddress\":\"" + r["Address"].ToString() + "\",\"saletaxnum\":\""
                 + r["Tax"].ToString() + "\",\"kptype\":\"1\",\"message\":\""
@@ -721,7 +722,7 @@ namespace SiteCore
                 + "\",\"detail\":[{\"goodsname\":\"" + goodsname + "\",\"hsbz\":\"1\",\"taxrate\":\""
                 + r["taxrate"].ToString()
                 + "\"," + MMMDD + "\"taxamt\":\"" + price.ToString() + "\",\"taxfreeamt\":\"" + jiaoyan2.ToString()
-                + "\",\"tax\":\"" + taxa.ToString() + "\",\"spec\":\"\",\"spbm\":\"106020199\",\"zxbm\":\"\",\"fphxz\":\"0\",\"kce\":\"\"}]}}";
+                + "\",\"tax\":\"" + taxa.ToString() + "\",\"spec\":\"\",\"spbm\":\"" + spbm + "\",\"zxbm\":\"\",\"fphxz\":\"0\",\"kce\":\"\"}]}}";
             }
 
 
@@ -921,10 +922,10 @@ namespace SiteCore
                 decimal finalUnitPrice = (jiaoyan1 * 1.0M) / 1000000;
                 //#含税标志+价格
                 bizdata = "{\"identity\":\"" + r["BillKey"].ToString() + "\",\"order\":{\"buyername\":\""
-                + r0["title"].ToString() + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
+                + HttpUtility.JavaScriptStringEncode(r0["title"].ToString()) + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
                 + "\",\"account\":\"" + "\",\"telephone\":\"" + "\",\"orderno\":\""
                 + billOrderId + "\",\"invoicedate\":\""
-                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + clerkname
+                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + HttpUtility.JavaScriptStringEncode(clerkname)
                 + "\",\"saleaccount\":\"" + r["Bank"].ToString() + r["BankAcc"].ToString() + "\",\"salephone\":\""
                 + r["Phone"].ToString() + "\",\"saleaddress\":\"" + r["Address"].ToString() + "\",\"saletaxnum\":\""
                 + r["Tax"].ToString() + "\",\"kptype\":\"2\",\"message\":\"" + message + "\",\"fphm\":\"" + curfphm
@@ -944,10 +945,10 @@ namespace SiteCore
 
                 //#含税标志+价格
                 bizdata = "{\"identity\":\"" + r["BillKey"].ToString() + "\",\"order\":{\"buyername\":\""
-                + r0["title"].ToString() + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
+                + HttpUtility.JavaScriptStringEncode(r0["title"].ToString()) + "\",\"taxnum\":\"" + taxid + "\",\"address\":\""
                 + "\",\"account\":\"" + "\",\"telephone\":\"" + "\",\"orderno\":\""
                 + billOrderId + "\",\"invoicedate\":\""
-                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + clerkname
+                + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"clerk\":\"" + HttpUtility.JavaScriptStringEncode(clerkname)
                 + "\",\"saleaccount\":\"" + r["Bank"].ToString() + r["BankAcc"].ToString() + "\",\"salephone\":\""
                 + r["Phone"].ToString() + "\",\"saleaddress\":\"" + r["Address"].ToString() + "\",\"saletaxnum\":\""
                 + r["Tax"].ToString() + "\",\"kptype\":\"2\",\"message\":\""
@@ -960,7 +961,7 @@ namespace SiteCore
                 + r["taxrate"].ToString()
                 + "\"," + MMMDD + "\"taxamt\":\""
                  + (price * -1).ToString() + "\",\"taxfreeamt\":\"" + (jiaoyan2 * -1).ToString()
-                + "\",\"tax\":\"" + (taxa * -1).ToString() + "\",\"spec\":\"\",\"spbm\":\"106020199\",\"zxbm\":\"\",\"fphxz\":\"0\",\"kce\":\"\"}]}}";
+                + "\",\"tax\":\"" + (taxa * -1).ToString() + "\",\"spec\":\"\",\"spbm\":\"" + spbm + "\",\"zxbm\":\"\",\"fphxz\":\"0\",\"kce\":\"\"}]}}";
             }
 
             bizdata = nuonuo.DESDZFP.Encrypt(bizdata);

@@ -149,6 +149,28 @@ namespace Tests
         }
 
         [Fact]
+        public void ARefusedRefundFetchIsLogged()
+        {
+            Site.Exec("insert into CE_ErpShop(ShopName,AppSecret,taobao_user_id) values('拒" + u + "','gone" + u + "','x')");
+            ReloadShopKeys();
+            taobaoHelper.GetAndHandleRefunds();
+            Assert.Equal(1, Count("S_Log where LogContent like '%拒" + u + "%'"));
+        }
+
+        [Fact]
+        public void ARefundMessageWithANewStatusIsStoredOnce()
+        {
+            string tid = Trade();
+            Func<string, string> msg = status => JsonConvert.SerializeObject(new { content = new { refOid = tid, refAid = "R" + tid, status, refundFee = "10", totalFee = "80",
+                reason = "", desc = "", lines = new[] { new { refOlId = "O" + tid, refundStatus = status } } } });
+            refundTmcHelper.Api_TmcRefundMsg(msg("WAIT_SELLER_AGREE"));
+            refundTmcHelper.Api_TmcRefundMsg(msg("SUCCESS"));
+            refundTmcHelper.Api_TmcRefundMsg(msg("SUCCESS"));
+            Assert.Equal("SUCCESS", Site.Scalar("select status from CE_ErpTradeRefund where refund_id='R" + tid + "'"));
+            Assert.Equal(1, Count("CE_ErpTradeLog where ctid_='" + tid + "' and Content like '更新退款状态%'"));
+        }
+
+        [Fact]
         public void BuyerPayFetchesTheTradeAndReplaysItsHeldRefund()
         {
             ReloadShopKeys();

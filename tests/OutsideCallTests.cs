@@ -186,6 +186,15 @@ namespace Tests
             Assert.Equal(2000m, (decimal)State("invoices")[no + "-2"]["amount"]);
         }
 
+        [Fact]
+        public void DesignFeeInvoicesWithoutACountCarryTheServiceCode()
+        {
+            string identity = "K" + U(), no = "B" + U();
+            int com = Site.Id(string.Format("insert into CE_ErpInvoicingInfo(BillKey,taxrate,LimitPrice) values('{0}',0.06,5000)", identity));
+            taobaoHelper.invoicing(Bill(com, 300, 0, "设计费").ToString(), com, "李四", no, 0, 1);
+            Assert.Equal("304030199", (string)State("invoices")[no]["order"]["detail"][0]["spbm"]);
+        }
+
         private static JToken DesignOrder(string ctid) { return State("designOrders")[ctid]; }
         private static JToken LastSent(string ctid) { return DesignOrder(ctid)["history"].Last["data"]; }
 

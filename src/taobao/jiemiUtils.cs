@@ -38,6 +38,8 @@ namespace SiteCore.taobao
                     IsInitedAesKey();
 
                     DecFile(filePath);
+                    if (IsFileEncrypted(filePath) == 1)
+                        throw new InvalidOperationException("文件解密失败:" + filePath);
                 }
             }
         }
