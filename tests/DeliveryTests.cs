@@ -217,6 +217,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AKeptWaybillPrintedAgainWhenItsTradeIsGoneIsNotShipped()
+        {
+            string tid = Trade("WAIT_BUYER_CONFIRM_GOODS", print: true), ctid = Cell(tid, tid + "01");
+            Assert.Equal("打单后发货失败", (string)Print(ctid)["message"]);
+            Site.Exec("delete from CE_ErpTrade where tid='" + tid + "'");
+            Assert.Equal("打单后发货失败", (string)Print(ctid)["message"]);
+            Assert.Equal(new object[] { 6, "" }, new[] { Col("OrderState", ctid), Col("OutSid", ctid) });
+        }
+
+        [Fact]
         public void AnSfOnlyOrderRefusesAnotherCourier()
         {
             string tid = Trade(), ctid = Cell(tid, tid + "01", "IsSF=1");

@@ -253,6 +253,8 @@ namespace Tests
 
             Rows(Call(logistics, "get_erp_aftersaleverifylist", "shopname", shop), flow);
             Rows(Call(director, "get_erp_aftersaleverifylist", "shopname", shop), inOrg);
+            Site.Exec("update CE_ErpTradeCell set AfterSaleSupplierMemo='已回复' where ctid_='" + inOrg + "'");
+            Rows(Call(director, "get_erp_aftersaleverifylist", "shopname", shop, "reasonState", "2"), inOrg);
             Rows(Call(manager, "get_erp_aftersaleverifylist", "shopname", shop), inManaged);
             Rows(Call(staff, "get_erp_aftersaleverifylist", "shopname", shop), mineDisputed);
             Site.Exec("update CE_ErpTradeCell set AfterSaleState=4 where ctid_ like '" + shop + "%'");
@@ -261,7 +263,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AfterSaleListAnswersOnlyForSt5WithPostScoping()
+        public void AfterSaleListScopesPostsForSt5AndFindsATradeForSt3()
         {
             int org = new Random().Next(100000, 900000), cs, designer;
             string shop = "t" + U();
@@ -281,7 +283,7 @@ namespace Tests
             Rows(list(afterSale, ""), byService, byDesign);
             Rows(list(designerMr, ""), byDesign);
             Rows(list(service, ""), byService);
-            Assert.Equal("", admin.Text("sync.ashx?t=get_erp_aftersalelist&st=3", new Dictionary<string, string> { { "ctid", byService } }));
+            Rows(admin.Post("sync.ashx?t=get_erp_aftersalelist&st=3", "ctid", byService), byService);
         }
     }
 }

@@ -51,8 +51,8 @@ namespace Tests
             int csId = Person(out cs, "CustomerService", orgId, "Tb='tb1'");
             int desId = Person(out des, "Designer", orgId), wx = Person("wxDesigner");
             int closedDes = Person("DesignerMr", 0, "isOpen=0");
-            int place = Person("Place"), closedPlace = Person("PlaceMr", 0, "isOpen=0");
-            int after = Person("AfterSale"), op = Person("Operation");
+            int place = Person("Place"), closedPlace = Person("PlaceMr", 0, "isOpen=0"), closedFirstPlace = Person("Place", 0, "isOpen=0");
+            int after = Person("AfterSale"), closedAfter = Person("AfterSale", 0, "isOpen=0"), op = Person("Operation");
             int hd = Person("Designerhd");
             Site.Exec("update CE_ErpPost set Name='设计主管' where ID=(select PostID from CE_ErpUserPost where UserID=" + hd + ")");
             var c = Site.Login(cs);
@@ -69,9 +69,10 @@ namespace Tests
             Assert.True(new[] { desId, wx, hd, closedDes }.All(designers.Contains) && !designers.Contains(csId));
             Assert.EndsWith("(未开通)", Name(Get(c, "get_after_sel_designer"), closedDes));
             var places = Ids(Get(c, "get_sel_place"));
-            Assert.True(places.Contains(place) && !places.Contains(closedPlace));
+            Assert.True(places.Contains(place) && !places.Contains(closedPlace) && !places.Contains(closedFirstPlace));
             Assert.EndsWith("(未开通)", Name(Get(c, "get_after_sel_place"), closedPlace));
             Assert.Contains(after, Ids(Get(c, "get_sel_aftersale")));
+            Assert.DoesNotContain(closedAfter, Ids(Get(c, "get_sel_aftersale")));
             Assert.EndsWith("(开通)", Name(Get(c, "get_after_sel_aftersale"), after));
             Assert.Contains(op, Ids(Get(c, "get_sel_Operation")));
             Assert.EndsWith("(开通)", Name(Get(c, "get_after_sel_Operation"), op));

@@ -149,7 +149,7 @@ namespace SiteCore.Handler
                                     }
                                     catch (Exception ex)
                                     { 
-                                
+                                        CeErpDataSendOrderInfo.updateError(sdr["ctid"].ToString(), ex.Message, JsonConvert.SerializeObject(dsob));
                                     }
                                 }
                             }

@@ -380,7 +380,7 @@ namespace SiteCore.Handler
         {
             string ctids = GetPostString("tids");
 
-            string[] arrayct = ctids.Split(',');
+            string[] arrayct = ctids.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             if (arrayct.Length == 0)
             {
                 returnErrorMsg("发货不能为空");

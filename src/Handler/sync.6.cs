@@ -276,7 +276,10 @@ namespace SiteCore.Handler
                     }
                     result = apiHelper.API_CancelPrint(waybillCode);
                     XLog.SaveLog(0, "取消面单" + result);
+                    if (result.IndexOf("取消成功") != -1) returnSuccessMsg("取消成功");
+                    else returnErrorMsg("取消面单失败" + result);
                 }
+                else returnErrorMsg("找不到订单记录");
             }
 
         }
@@ -433,7 +436,7 @@ namespace SiteCore.Handler
                     }
                     else
                     {
-                        result1 = apiHelper.API_LogisticsOnlineSend(trade.tid, trade.posCode, cpcode, orderCode);
+                        if (trade != null) result1 = apiHelper.API_LogisticsOnlineSend(trade.tid, trade.posCode, cpcode, orderCode);
                     }
                     if (trade != null && tradeCell.OrderState == 6 && result1.IndexOf("发货成功") != -1)
                     {
@@ -483,7 +486,7 @@ namespace SiteCore.Handler
                     }
                     else
                     {
-                        if (trade.status == "SHIPPED" || trade.status == "PART_SHIPPED" || tradeCell.OrderState >= 7)
+                        if ((trade != null && (trade.status == "SHIPPED" || trade.status == "PART_SHIPPED")) || tradeCell.OrderState >= 7)
                         {
                             tradeCell.OutSid = tradeCell.OutSid + "," + orderCode;
                             if (tradeCell.OrderState == 6)
@@ -760,38 +763,38 @@ namespace SiteCore.Handler
                         wh.Add(string.Format("','+ResponsibleUserId+',' like '%{0}%'", "," + str));
                     }
                 }
-                string placedate1 = BaseHandler.GetPostString("placedate1");
-                string placedate2 = BaseHandler.GetPostString("placedate2");
-                where = GetDateMinuteWhere("FinishPlaceTime", placedate1, placedate2);
-                if (where.Length > 0) wh.Add(where);
+            }
+            string placedate1 = BaseHandler.GetPostString("placedate1");
+            string placedate2 = BaseHandler.GetPostString("placedate2");
+            where = GetDateMinuteWhere("FinishPlaceTime", placedate1, placedate2);
+            if (where.Length > 0) wh.Add(where);
 
-                string supState = BaseHandler.GetPostString("supState");
-                if (supState.Length > 0) { wh.Add(string.Format("AfterSaleSupplierState='{0}'", EscapeSqlValue(supState))); }
-                string isByDate = BaseHandler.GetPostString("searchType");
-                if (isByDate.Length > 0)
+            string supState = BaseHandler.GetPostString("supState");
+            if (supState.Length > 0) { wh.Add(string.Format("AfterSaleSupplierState='{0}'", EscapeSqlValue(supState))); }
+            string isByDate = BaseHandler.GetPostString("searchType");
+            if (isByDate.Length > 0)
+            {
+                if ("moreBack".Equals(isByDate))
                 {
-                    if ("moreBack".Equals(isByDate))
-                    {
-                        wh.Add(string.Format("BackNum>1"));
-                    }
+                    wh.Add(string.Format("BackNum>1"));
                 }
+            }
 
-                wh.Add(string.Format("AfterSaleState>0"));
+            wh.Add(string.Format("AfterSaleState>0"));
 
-                if (ex_psize > 0)
-                {
-                    if (CurrentUser.UserPost.Post.Code == "Finance")
-                        data.Order = "pay_time desc";
-                    else
-                        data.Order = "HandleTime desc";
-                }
+            if (ex_psize > 0)
+            {
+                if (CurrentUser.UserPost.Post.Code == "Finance")
+                    data.Order = "pay_time desc";
                 else
                     data.Order = "HandleTime desc";
-                data.MainWhere = string.Join(" and ", wh.ToArray());
-                DataTable rustDT1 = WebCache.GetData("view_test", data);
-
-                this.writeGridDataTableJson(data.TotalCount, rustDT1);
             }
+            else
+                data.Order = "HandleTime desc";
+            data.MainWhere = string.Join(" and ", wh.ToArray());
+            DataTable rustDT1 = WebCache.GetData("view_test", data);
+
+            this.writeGridDataTableJson(data.TotalCount, rustDT1);
         }
     }
 }

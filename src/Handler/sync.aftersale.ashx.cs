@@ -360,7 +360,7 @@ namespace SiteCore.Handler
                     }
                     else if (reasonState == "2")
                     {
-                        queryParams.Add($"VerifyState = 1 and AfterSaleSupplierMemo != ''");
+                        queryParams.Add($"VerifyState = 0 and AfterSaleSupplierMemo != ''");
                     }
                 }
                 else
@@ -426,6 +426,7 @@ namespace SiteCore.Handler
             }
             queryParams.Add(string.Format(@"AfterSaleState=4"));
             string post = CurrentUser.UserPost.Post.Code;
+            data.Order = "HandleTime desc,AfterSaleTime desc";
             if (post == "SysAdmin" || post == "AfterSaleMaster" || post == "AfterSale" || post == "Summarize" || post == "Finance")
             {
             }
@@ -460,7 +461,6 @@ namespace SiteCore.Handler
             {
                 queryParams.Add($"UserId = {this.CurrentUser.UserID} ");
             }
-            data.Order = "HandleTime desc,AfterSaleTime desc";
             data.MainWhere = string.Join(" and ", queryParams.ToArray());
             var dtTable = WebCache.GetData("view_ErpTradeResponsible", data);
 

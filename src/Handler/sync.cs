@@ -197,7 +197,7 @@ namespace SiteCore.Handler
         }
         public void get_sel_place()
         {
-            string s = "select id, name from view_ErpUser where PostCode='Place' or PostCode='PlaceMr' and isOpen=1";
+            string s = "select id, name from view_ErpUser where (PostCode='Place' or PostCode='PlaceMr') and isOpen=1";
             DataTable dt = SQLData.DbHelper.DbConn.ExecuteDataset(s).Tables[0];
 
             //返回
@@ -215,7 +215,7 @@ namespace SiteCore.Handler
 
         public void get_sel_aftersale()
         {
-            string s = "select id, name from view_ErpUser where PostCode='AfterSale' or PostCode='AfterSaleMaster' and isOpen=1";
+            string s = "select id, name from view_ErpUser where (PostCode='AfterSale' or PostCode='AfterSaleMaster') and isOpen=1";
             DataTable dt = SQLData.DbHelper.DbConn.ExecuteDataset(s).Tables[0];
 
             //返回
@@ -279,6 +279,7 @@ namespace SiteCore.Handler
 
             var postCode = CurrentUser.UserPost.Post.Code;
             var suppIds = CurrentUser.User.pemVend;
+            if (suppIds.Length <= 0) suppIds = "0";
             if (postCode == "Supplier")
             {
                 string sup = "select id,comname as name from ce_erpsupplier where id in (" + suppIds + ") order by bsort asc";
@@ -408,6 +409,7 @@ namespace SiteCore.Handler
         public void get_waybill_company()
         {
             string sql = CurrentUser.User.pemExpress;
+            if (sql.Length <= 0) sql = "0";
 
             sql = "select * from CE_ErpMailInfo  where cpCode like 'LINK_%' and id in (" + sql + ");";
 
@@ -580,6 +582,7 @@ namespace SiteCore.Handler
         public void get_sel_mail()
         {
             string sql = CurrentUser.User.pemExpress;
+            if (sql.Length <= 0) sql = "0";
 
             sql = "select id, name,cpCode from CE_ErpMailInfo  where id in (" + sql + ");";
 
@@ -590,6 +593,7 @@ namespace SiteCore.Handler
         public void get_sel_pddmail()
         {
             string sql = CurrentUser.User.pemExpress;
+            if (sql.Length <= 0) sql = "0";
 
             sql = "select id, name,cpCode from CE_ErpMailInfo  where id in (" + sql + ") and cpCode like '%PDD%';";
 
