@@ -137,17 +137,18 @@ namespace Tests
             var c = Site.Anonymous();
             var rows = Sync(c, "get_erp_designer_gather_rate2", "org", t.Org.ToString(), "date1", Day(D1), "date2", Day(D2))["rows"];
             Assert.Equal(3, rows.Count());
+            // the totals' onAvgRate sums the daily rates as they are (A 0.5 and 0, B 1) over the 3 days with orders
             Assert.Equal(new[] {
                 new double[] { 5, 2, 40, 12.5, 1, 270, 270, 1, 1, 3, 160, 60, 5, 5, 3, 60, 25 },
                 new double[] { 1, 1, 100, 0, 0, 80, 80, 0, 0, 1, 80, 0, 1, 1, 1, 100, 100 },
-                new double[] { 6, 3, 50, 6.25, 1, 350, 350, 1, 1, 4, 240, 60, 6, 6, 4, 66.67, 33.33 } },
+                new double[] { 6, 3, 50, 6.25, 1, 350, 350, 1, 1, 4, 240, 60, 6, 6, 4, 66.67, 50 } },
                 new[] { rows.Single(r => (string)r["name"] == t.NameA), rows.Single(r => (string)r["name"] == t.NameB), rows.Last() }.Select(Rate2));
 
             rows = Sync(c, "get_erp_designer_gather_rate2", "org", t.Org.ToString(), "designer", t.NameA, "date1", Day(D1), "date2", Day(D2))["rows"];
             Assert.Equal(new[] {
                 new double[] { 4, 2, 50, 25, 1, 220, 220, 1, 0, 3, 160, 60, 4, 4, 2, 75, 25 },
                 new double[] { 1, 0, 0, 0, 0, 50, 50, 0, 1, 0, 0, 0, 1, 1, 1, 0, 0 },
-                new double[] { 5, 2, 40, 12.5, 1, 270, 270, 1, 1, 3, 160, 60, 5, 5, 3, 60, 0 } }, rows.Select(Rate2));
+                new double[] { 5, 2, 40, 12.5, 1, 270, 270, 1, 1, 3, 160, 60, 5, 5, 3, 60, 12.5 } }, rows.Select(Rate2));
         }
 
         [Fact]

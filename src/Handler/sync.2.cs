@@ -59,7 +59,7 @@ namespace SiteCore.Handler
             DateTime date1Time = ddd1;
 
             DateTime eee1 = DateTime.Parse(date2);//此时 dt2 ==  2003-08-09 00:00:0000;
-            DateTime eee2 = new DateTime(eee1.Year, eee1.Month, eee1.Day, 23, 59, 59).AddSeconds(-1);
+            DateTime eee2 = new DateTime(eee1.Year, eee1.Month, eee1.Day, 23, 59, 59);
             DateTime date2Time = eee2;
             TimeSpan span = eee2 - ddd1; //在此得到相差天数 值为 1 天 。课根据实际需要改变 getDay的时间即可
 
@@ -294,19 +294,21 @@ new TimeSpan(23, 59, 59));//本周的最后一天
                 int WaitDesignNum = 0;
                 int DesignFinishNum = 0;
                 int msumsum = 0;
-                int totalAmountsum = 0;
+                double totalAmountsum = 0;
 
 
                 double AvgRateSum2 = 0;
                 double AvgRateSum3 = 0;
+                Dictionary<string, object> none = new Dictionary<string, object>();
+                foreach (string key in new[] { "TotalPayment", "WaitDesign", "Designing", "DesignFinish", "sumNum", "waitSum", "refundPayment", "designPayment", "designTime", "refund", "AvgWeekRate", "totalAmount", "msum", "AvgRate" }) none[key] = 0;
                 foreach (DataRow dr in objDt.Rows)
                 {
                     try
                     {
 
-                        Dictionary<string, object> param = paticle[dr["did"]];
-                        Dictionary<string, object> param2 = paticle1[dr["did"]];
-                        Dictionary<string, object> param3 = paticle2[dr["did"]];
+                        Dictionary<string, object> param = paticle.ContainsKey(dr["did"]) ? paticle[dr["did"]] : none;
+                        Dictionary<string, object> param2 = paticle1.ContainsKey(dr["did"]) ? paticle1[dr["did"]] : none;
+                        Dictionary<string, object> param3 = paticle2.ContainsKey(dr["did"]) ? paticle2[dr["did"]] : none;
 
                         if (!Convert.IsDBNull(dr["totalAmount"]))
                         {
@@ -364,7 +366,7 @@ new TimeSpan(23, 59, 59));//本周的最后一天
 
 
 
-                        dr["onFinalizationRateSum"] = Math.Round(Convert.ToDouble(dr["FinalizationRate"]) / Convert.ToDouble(dr["AllOrder"]) * 100, 2);
+                        dr["onFinalizationRateSum"] = Convert.ToDouble(dr["AllOrder"]) == 0 ? 0 : Math.Round(Convert.ToDouble(dr["FinalizationRate"]) / Convert.ToDouble(dr["AllOrder"]) * 100, 2);
 
 
                         Orderrefund += Convert.ToDouble(dr["refund"]);
@@ -387,7 +389,7 @@ new TimeSpan(23, 59, 59));//本周的最后一天
                         waitSum += Convert.ToInt32(dr["waitSum"]);
                         designTime += Convert.ToInt32(dr["designTime"]);
 
-                        if (sumNum > 0)
+                        if (Convert.ToInt32(dr["sumNum"]) > 0)
                         {
                             onAvgWeekRateNum++;
                         }
@@ -396,7 +398,7 @@ new TimeSpan(23, 59, 59));//本周的最后一天
                         WaitDesignNum += Convert.ToInt32(param2["WaitDesign"]);
                         DesignFinishNum += Convert.ToInt32(param2["DesignFinish"]);
                         msumsum += Convert.ToInt32(param3["msum"]);
-                        totalAmountsum += Convert.ToInt32(param3["totalAmount"]);
+                        totalAmountsum += Convert.ToDouble(param3["totalAmount"]);
 
                         AvgRateSum2 += Convert.ToDouble(param2["AvgWeekRate"]);
                         AvgRateSum3 += Convert.ToDouble(param3["AvgRate"]);
@@ -432,10 +434,10 @@ new TimeSpan(23, 59, 59));//本周的最后一天
                 dr1["sumNum"] = sumNum;
                 dr1["waitSum"] = waitSum;
                 dr1["designTime"] = designTime;
-                dr1["onFinalizationRateSum"] = Math.Round(Convert.ToDouble(finalizationOrder) / sumOrder * 100, 2);
-                dr1["toRefundDesign"] = Math.Round((onToRefundAmount / onAvgWeekRateNum), 2);
-                dr1["onAvgWeekRate"] = Math.Round(Convert.ToDouble(DesignFinishNum) / WaitDesignNum * 100, 2);
-                dr1["onAvgRate"] = Math.Round(Convert.ToDouble(totalAmountsum) / msumsum * 100, 2);
+                dr1["onFinalizationRateSum"] = sumOrder == 0 ? 0 : Math.Round(Convert.ToDouble(finalizationOrder) / sumOrder * 100, 2);
+                dr1["toRefundDesign"] = onAvgWeekRateNum == 0 ? 0 : Math.Round((onToRefundAmount / onAvgWeekRateNum), 2);
+                dr1["onAvgWeekRate"] = WaitDesignNum == 0 ? 0 : Math.Round(Convert.ToDouble(DesignFinishNum) / WaitDesignNum * 100, 2);
+                dr1["onAvgRate"] = msumsum == 0 ? 0 : Math.Round(Convert.ToDouble(totalAmountsum) / msumsum * 100, 2);
                 objDt.Rows.Add(dr1);
 
 
@@ -650,7 +652,7 @@ WHERE  did =  a.did and AllOrder+csplitum > 0  and ctime BETWEEN '{0}' AND '{1}'
                 int sumOrder3 = 0;
 
                 int msum = 0;
-                int totalAmount = 0;
+                double totalAmount = 0;
 
                 double AvgWeekRateSum = 0;
                 double AvgRateSum = 0;
@@ -748,7 +750,7 @@ WHERE  did =  a.did and AllOrder+csplitum > 0  and ctime BETWEEN '{0}' AND '{1}'
                         sumOrder += Convert.ToInt32(dr["AllOrder"]);
                         sumOrder1 += Convert.ToInt32(dr["FinalizationRate"]);
 
-                        if (sumNum > 0)
+                        if (Convert.ToInt32(dr["sumNum"]) > 0)
                         {
                             div++;
                         }
@@ -757,8 +759,8 @@ WHERE  did =  a.did and AllOrder+csplitum > 0  and ctime BETWEEN '{0}' AND '{1}'
                         sumOrder2 += Convert.ToInt32(param2.ContainsKey("WaitDesign") ? param2["WaitDesign"] : 0);
                         sumOrder3 += Convert.ToInt32(param2.ContainsKey("DesignFinish") ? param2["DesignFinish"] : 0);
 
-                        msum += Convert.ToInt32(param3["msum"]);
-                        totalAmount += Convert.ToInt32(param3["totalAmount"]);
+                        msum += Convert.ToInt32(param3.ContainsKey("msum") ? param3["msum"] : 0);
+                        totalAmount += Convert.ToDouble(param3.ContainsKey("totalAmount") ? param3["totalAmount"] : 0);
 
                         AvgWeekRateSum += Convert.ToDouble(param2.ContainsKey("AvgWeekRate") ? param2["AvgWeekRate"] : 0);
 
@@ -795,10 +797,10 @@ WHERE  did =  a.did and AllOrder+csplitum > 0  and ctime BETWEEN '{0}' AND '{1}'
                 dr1["designTime"] = designTime;
                 dr1["AllOrder"] = sumOrder;
                 dr1["FinalizationRate"] = sumOrder1;
-                dr1["onFinalizationRateSum"] = Math.Round(Convert.ToDouble(sumOrder1) / sumOrder * 100, 2);
-                dr1["toRefundDesign"] = Math.Round((refundSum2 / div), 2);
-                dr1["onAvgWeekRate"] = Math.Round(Convert.ToDouble(sumOrder3) / sumOrder2 * 100, 2);
-                dr1["onAvgRate"] = Math.Round(Convert.ToDouble(totalAmount) / msum * 100, 2);
+                dr1["onFinalizationRateSum"] = sumOrder == 0 ? 0 : Math.Round(Convert.ToDouble(sumOrder1) / sumOrder * 100, 2);
+                dr1["toRefundDesign"] = div == 0 ? 0 : Math.Round((refundSum2 / div), 2);
+                dr1["onAvgWeekRate"] = sumOrder2 == 0 ? 0 : Math.Round(Convert.ToDouble(sumOrder3) / sumOrder2 * 100, 2);
+                dr1["onAvgRate"] = msum == 0 ? 0 : Math.Round(Convert.ToDouble(totalAmount) / msum * 100, 2);
 
 
                 objDt.Rows.Add(dr1);

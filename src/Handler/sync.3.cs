@@ -25,7 +25,7 @@ namespace SiteCore.Handler
             string dateString = DateTime.Now.ToString();
             DateTime dateTime = DateTime.Parse(dateString);
             DateTime dayStart = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 0, 0, 0);
-            DateTime dayEnd = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 59).AddSeconds(-1);
+            DateTime dayEnd = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 59);
 
             DateTime curtime = DateTime.Now;
 
@@ -215,6 +215,10 @@ ORDER BY
             //不是查询本日
             if (date1.Length > 0 && System.DateTime.Now.ToShortDateString() != Convert.ToDateTime(date1).ToShortDateString())
             {
+                if (date2.Length <= 0)
+                {
+                    date2 = DateTime.Now.Date.ToString();
+                }
                 string str = "";
                 if (org.Length > 0)
                 {
