@@ -62,6 +62,29 @@ namespace Tests
         }
 
         [Fact]
+        public void FastProdGivesASiteWithoutCustomerRecordNoOtherSitesData()
+        {
+            string c = Uid();
+            for (int i = 0; i < 4; i++)
+            {
+                SiteAt("有档" + c + i, "客户", 0.09);
+                Truck("有档" + c + i, c + "A" + i, 10);
+                Truck("无档" + c + i, c + "B" + i, 10);
+            }
+            var bare = Call("get_fastprod")["result"].Where(x => ((string)x["sitename"]).StartsWith("无档" + c));
+            Assert.Equal(new[] { "0||", "0||", "0||", "0||" }, bare.Select(x => (string)x["sitemileage"] + "|" + (string)x["lnglat"] + "|" + (string)x["id"]));
+        }
+
+        [Fact]
+        public void FastProdKeepsQuotesAndBackslashesInSiteNameAndAddress()
+        {
+            string site = "工地\"" + Uid() + "\"";
+            Q("update c_cust set siteaddress='路\\1号' where id=" + SiteAt(site, "客户", 0.09));
+            Truck(site, Uid(), 10);
+            Assert.Equal("路\\1号", (string)Call("get_fastprod")["result"].Single(x => (string)x["sitename"] == site)["address"]);
+        }
+
+        [Fact]
         public void CustPagesTheSitesMatchingTheKey()
         {
             string key = Uid();

@@ -81,7 +81,7 @@ namespace Tests
             Assert.Equal("success", (string)Post("LT_ERP_order_err_report", "tbtid", tid, "errdis", "缺货")["type"]);
             Assert.Equal(new object[] { 5, "缺货" }, new[] { Col("OrderState", other), Col("ReturnReason", other) });
 
-            Assert.Equal("服务器返回错误", (string)Post("LT_ERP_order_err_report", "tbtid", Num())["msg"]);
+            Assert.Equal("匹配不到对应的淘宝单号，请直接发给领淘", (string)Post("LT_ERP_order_err_report", "tbtid", Num())["msg"]);
         }
 
         [Fact]

@@ -246,5 +246,23 @@ namespace Tests
             Assert.Equal(0, Count("CE_ErpSukuraData where ctid_='" + unknown.ctid + "'"));
             Assert.Equal(500, (int)JObject.Parse(designHelper.API_GetPrintData_ModifyOrder(unknown.ctid, "x", false, true, "客户要求"))["code"]);
         }
+
+        [Fact]
+        public void DesignOrdersThatDoNotReachTheDesignSystemAreNotShownAsSent()
+        {
+            var pUrl = typeof(designHelper).GetField("pUrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            string url = (string)pUrl.GetValue(null);
+            var cell = Cell("店" + U());
+            pUrl.SetValue(null, url.Replace("/api/originalOrder/", "/api/none/"));
+            try
+            {
+                var created = designHelper.API_GetPrintData_CreateOrder(cell);
+                Assert.NotEqual(200, created.code);
+                Assert.StartsWith("设计共创：失败-", created.msg);
+                Assert.NotEqual(200, designHelper.API_update_order(cell).code);
+            }
+            finally { pUrl.SetValue(null, url); }
+            Assert.Null(DesignOrder(cell.ctid));
+        }
     }
 }

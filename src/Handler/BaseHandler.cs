@@ -36,8 +36,10 @@ namespace SiteCore.Handler
             {
                 method.Invoke(this, null);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                BizCom.XLog.SaveLog(0, GetString("t") + ":" + (ex.InnerException ?? ex).Message);
+                context.Response.ClearContent();
                 conError("服务器返回错误");
             }
         }

@@ -20,7 +20,7 @@ namespace SiteCore.Handler
 
         public void ProcessRequest(System.Web.HttpContext context)
         {
-            context.Response.ContentType = "application/jason";
+            context.Response.ContentType = "application/json";
             if (context.Request.QueryString["type"] != null)
             {
                 string type = context.Request.QueryString["type"].ToLower();
@@ -166,7 +166,7 @@ namespace SiteCore.Handler
                 {
                     string s = string.Format(json,
                                         dr[key],
-                                        dr["Name"],
+                                        HttpUtility.JavaScriptStringEncode(dr["Name"].ToString()),
                                         GetResource(dv, Convert.ToInt32(dr["ID"])));
                     list.Add("{" + s + "}");
                 }

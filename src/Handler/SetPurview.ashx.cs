@@ -13,7 +13,7 @@ namespace SiteCore.Handler
     {
         public void ProcessRequest(HttpContext context)
         {
-            if (context.Request.Form["type"] != null && context.Request.Form["setid"] != null)
+            if (context.Request.Form["type"] != null && context.Request.Form["setid"] != null && context.Request.Form["v"] != null)
             {
                 string type = context.Request.Form["type"].Trim().ToLower();
                 string setid = context.Request.Form["setid"].Trim().ToLower();
@@ -39,8 +39,9 @@ namespace SiteCore.Handler
                             break;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    XLog.SaveLog(0, "SetPurview:" + ex.Message);
                     CommonHelper.ReturnJsonMsg("error", "服务器错误");
                 }
             }

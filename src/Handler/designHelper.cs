@@ -124,6 +124,7 @@ namespace SiteCore.Handler
             catch (Exception ex)
             {
                 XLog.SaveLog(0, "API_GetPrintData_CreateOrder:" + ex.Message);
+                return new taoObj.designApiResponseVo(-1, "设计共创：失败-" + ex.Message);
             }
 
 
@@ -155,6 +156,7 @@ namespace SiteCore.Handler
             catch (Exception ex)
             {
                 XLog.SaveLog(0, "API_GetPrintData_CreateOrder:" + ex.Message);
+                return new taoObj.designApiResponseVo(-1, "设计共创：失败-" + ex.Message);
             }
 
 

@@ -45,6 +45,7 @@ namespace SiteCore.Handler
                 }
                 catch (Exception ex)
                 {
+                    XLog.SaveLog(0, t + ":" + (ex.InnerException ?? ex).Message);
                     conError("服务器返回错误");
                 }
                 finally
@@ -121,6 +122,7 @@ namespace SiteCore.Handler
                         catch (Exception ex)
                         {
                             XLog.SaveLog(0, "裕恒接口发货成功后更新数据失败，" + ex.Message);
+                            returnErrorMsg("发货成功后更新数据失败");
                         }
                         return;
                     }
@@ -146,6 +148,7 @@ namespace SiteCore.Handler
                         catch (Exception ex)
                         {
                             XLog.SaveLog(0, "裕恒接口记录快递号，失败，" + ex.Message);
+                            returnErrorMsg("记录快递号失败");
                         }
                     }
 
@@ -194,7 +197,7 @@ namespace SiteCore.Handler
                     sbCommon.AppendFormat("select * from CE_ErpTradeCell where tid='{0}' and orderstate=6 and SupplierId=8",
                         tbTid.Replace("'", "''"));
                     DataTable dtCommon = DbHelper.DbConn.ExecuteDataset(sbCommon.ToString()).Tables[0];
-                    if (dtCommon.Rows.Count > 1) {
+                    if (dtCommon.Rows.Count != 1) {
                         returnErrorMsg("匹配不到对应的淘宝单号，请直接发给领淘");
                     }else { 
                         //修改
@@ -265,6 +268,7 @@ namespace SiteCore.Handler
                         catch (Exception ex)
                         {
                             XLog.SaveLog(0, "印艺接口发货成功后更新数据失败，" + ex.Message);
+                            returnErrorMsg("发货成功后更新数据失败");
                         }
                         return;
                     }
@@ -290,6 +294,7 @@ namespace SiteCore.Handler
                         catch (Exception ex)
                         {
                             XLog.SaveLog(0, "印艺接口记录快递号，失败，" + ex.Message);
+                            returnErrorMsg("记录快递号失败");
                         }
                     }
 
@@ -356,6 +361,7 @@ namespace SiteCore.Handler
                         catch (Exception ex)
                         {
                             XLog.SaveLog(0, "智韬接口发货成功后更新数据失败，" + ex.Message);
+                            returnErrorMsg("发货成功后更新数据失败");
                         }
                         return;
                     }
@@ -381,6 +387,7 @@ namespace SiteCore.Handler
                         catch (Exception ex)
                         {
                             XLog.SaveLog(0, "智韬接口记录快递号，失败，" + ex.Message);
+                            returnErrorMsg("记录快递号失败");
                         }
                     }
 

@@ -87,7 +87,8 @@ namespace SiteCore.Handler
 
             foreach (DataRow dr in prod_dt.Rows)
                 {
-                    cust_dv.RowFilter = "sitename='" + dr["sitename"].ToString() + "'";
+                    sitemileage = 0.0; siteaddress = ""; lnglat = ""; sid = ""; clng = 0.0; clat = 0.0;
+                    cust_dv.RowFilter = "sitename='" + dr["sitename"].ToString().Replace("'", "''") + "'";
                     if (cust_dv.Count > 0)
                     {
                         //生产数据单
@@ -104,7 +105,7 @@ namespace SiteCore.Handler
                     }
                     jsondatasb = new StringBuilder();
                     //生产子数据
-                    prod_dv.RowFilter = "sitename='" + dr["sitename"].ToString() + "' and project='" + dr["project"].ToString() + "' and cgrade='" + dr["cgrade"].ToString() + "'";
+                    prod_dv.RowFilter = "sitename='" + dr["sitename"].ToString().Replace("'", "''") + "' and project='" + dr["project"].ToString().Replace("'", "''") + "' and cgrade='" + dr["cgrade"].ToString().Replace("'", "''") + "'";
                     prod_dv.Sort = "pdate desc";
                     if (prod_dv.Count > 0)
                     {
@@ -218,7 +219,7 @@ namespace SiteCore.Handler
                 if (jsondatasb.Length > 0)
                 {
                     if (isRows > 0) jsonsb.Append(",");
-                        jsonsb.Append("{").Append(string.Format("\"sitename\":\"{0}\",\"project\":\"{1}\",\"cgrade\":\"{2}\",\"sitemileage\":\"{3}\",\"address\":\"{4}\",\"lnglat\":\"{5}\",\"id\":\"{6}\",\"data\":{7},\"total\":\"{8}\",\"deli\":\"{9}\",\"truckcount\":\"{10}\"", dr["sitename"], dr["project"], dr["cgrade"], sitemileage, siteaddress, lnglat, sid, "[" + jsondatasb.ToString().TrimEnd(',') + "]",dr["total"],dr["deli"],dr["truckcount"])).Append("}");
+                        jsonsb.Append("{").Append(string.Format("\"sitename\":\"{0}\",\"project\":\"{1}\",\"cgrade\":\"{2}\",\"sitemileage\":\"{3}\",\"address\":\"{4}\",\"lnglat\":\"{5}\",\"id\":\"{6}\",\"data\":{7},\"total\":\"{8}\",\"deli\":\"{9}\",\"truckcount\":\"{10}\"", HttpUtility.JavaScriptStringEncode(dr["sitename"].ToString()), HttpUtility.JavaScriptStringEncode(dr["project"].ToString()), HttpUtility.JavaScriptStringEncode(dr["cgrade"].ToString()), sitemileage, HttpUtility.JavaScriptStringEncode(siteaddress), lnglat, sid, "[" + jsondatasb.ToString().TrimEnd(',') + "]",dr["total"],dr["deli"],dr["truckcount"])).Append("}");
                     isRows++;
                     }
                 }
@@ -337,7 +338,7 @@ namespace SiteCore.Handler
                 }
                 catch (Exception ex)
                 {
-                    this.returnErrorMsg("操作失败!" + ex.Message);
+                    this.returnErrorMsg("操作失败!" + (ex.InnerException ?? ex).Message);
                 }
             }
             else
@@ -348,7 +349,7 @@ namespace SiteCore.Handler
                 }
                 catch (Exception ex)
                 {
-                    this.returnErrorMsg("操作失败!" + ex.Message);
+                    this.returnErrorMsg("操作失败!" + (ex.InnerException ?? ex).Message);
                 }
             }
         }
