@@ -125,8 +125,8 @@ namespace Tests
                 new[] { t.NameB, "80.00", "1", "0", "0", "1", "100%", "0", "100%", "100%" },
                 new[] { "合计", "350.00", "5", "1", "1", "4", "80%", "0", "86.66%", "83.33%" } },
                 rows.Select(Gather).OrderBy(r => r[0] == "合计").ThenBy(r => r[0]).ThenBy(r => r[2]));
-            // a designer replaces the org filter
-            rows = Sync(c, "get_erp_designer_gather_rate", "org", "1", "designer", t.NameB, "date1", Day(D1), "date2", Day(D2))["rows"];
+            // a designer within the org filter
+            rows = Sync(c, "get_erp_designer_gather_rate", "org", t.Org.ToString(), "designer", t.NameB, "date1", Day(D1), "date2", Day(D2))["rows"];
             Assert.Equal(new[] { t.NameB, "合计" }, rows.Select(r => (string)r["DesignerName"]));
         }
 

@@ -226,7 +226,7 @@ ORDER BY
                 }
                 if (designer.Length > 0)
                 {
-                    str = " and Name='" + designer.Replace("'", "''") + "'";
+                    str += " and Name='" + designer.Replace("'", "''") + "'";
                 }
                 StringBuilder storeStr = new StringBuilder();
                 storeStr.AppendFormat("select * from view_ErpDesignerFinishRate where datediff(day,'{0}',CTime)>=0  and datediff(day,'{1}',CTime)<=0" + str, date1.Replace("'", "''"), date2.Replace("'", "''"));
