@@ -764,37 +764,37 @@ namespace SiteCore.Handler
                     }
                 }
             }
-            string placedate1 = BaseHandler.GetPostString("placedate1");
-            string placedate2 = BaseHandler.GetPostString("placedate2");
-            where = GetDateMinuteWhere("FinishPlaceTime", placedate1, placedate2);
-            if (where.Length > 0) wh.Add(where);
+                string placedate1 = BaseHandler.GetPostString("placedate1");
+                string placedate2 = BaseHandler.GetPostString("placedate2");
+                where = GetDateMinuteWhere("FinishPlaceTime", placedate1, placedate2);
+                if (where.Length > 0) wh.Add(where);
 
-            string supState = BaseHandler.GetPostString("supState");
-            if (supState.Length > 0) { wh.Add(string.Format("AfterSaleSupplierState='{0}'", EscapeSqlValue(supState))); }
-            string isByDate = BaseHandler.GetPostString("searchType");
-            if (isByDate.Length > 0)
-            {
-                if ("moreBack".Equals(isByDate))
+                string supState = BaseHandler.GetPostString("supState");
+                if (supState.Length > 0) { wh.Add(string.Format("AfterSaleSupplierState='{0}'", EscapeSqlValue(supState))); }
+                string isByDate = BaseHandler.GetPostString("searchType");
+                if (isByDate.Length > 0)
                 {
-                    wh.Add(string.Format("BackNum>1"));
+                    if ("moreBack".Equals(isByDate))
+                    {
+                        wh.Add(string.Format("BackNum>1"));
+                    }
                 }
-            }
 
-            wh.Add(string.Format("AfterSaleState>0"));
+                wh.Add(string.Format("AfterSaleState>0"));
 
-            if (ex_psize > 0)
-            {
-                if (CurrentUser.UserPost.Post.Code == "Finance")
-                    data.Order = "pay_time desc";
+                if (ex_psize > 0)
+                {
+                    if (CurrentUser.UserPost.Post.Code == "Finance")
+                        data.Order = "pay_time desc";
+                    else
+                        data.Order = "HandleTime desc";
+                }
                 else
                     data.Order = "HandleTime desc";
-            }
-            else
-                data.Order = "HandleTime desc";
-            data.MainWhere = string.Join(" and ", wh.ToArray());
-            DataTable rustDT1 = WebCache.GetData("view_test", data);
+                data.MainWhere = string.Join(" and ", wh.ToArray());
+                DataTable rustDT1 = WebCache.GetData("view_test", data);
 
-            this.writeGridDataTableJson(data.TotalCount, rustDT1);
+                this.writeGridDataTableJson(data.TotalCount, rustDT1);
         }
     }
 }
